@@ -1,0 +1,7 @@
+namespace GalneVex
+{
+    /// <summary>
+    /// Notifies about an event.
+    /// </summary>
+    public delegate void EventNotify(EventInfo info);
+}
