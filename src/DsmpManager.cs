@@ -6,7 +6,6 @@ using System.Xml.XPath;
 using System.Xml;
 using System.Net;
 using System.Threading;
-using GalneVex.Diagnostics;
 using System.Globalization;
 
 namespace GalneVex

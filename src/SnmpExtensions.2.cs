@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using NetLibDeviceCredentials;
+using static GalneVex.NetLibDeviceCredentials;
 using NetToolWorks.Snmp;
 
 namespace GalneVex

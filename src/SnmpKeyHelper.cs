@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using NetLibDeviceCredentials;
+using static GalneVex.NetLibDeviceCredentials;
 using NetToolWorks.Snmp;
 
 namespace GalneVex

@@ -7,7 +7,7 @@ namespace GalneVex
     /// <summary>
     /// Base class for the network SNMP managers
     /// </summary>
-    public abstract class SnmpNtwManagerBase
+    public abstract class SnmpNtwManagerBase : IEapSnmpProtocolManager
     {
         /// <summary>
         /// Factory to build SnmpManagers

@@ -26,18 +26,18 @@ namespace GalneVex
                 this.HtmlDocument = htmlDocumentBuilder.GetHtmlDocument(stringResult);
             }
 
-            VelvenexLog.GalneVexLog.Verbose("Entering WebHttpResponse constructor ");
+            EapLog.GalneVexLog.Verbose("Entering WebHttpResponse constructor ");
 
             if (!string.IsNullOrEmpty(contentType))
             {
-                VelvenexLog.GalneVexLog.Debug(" Content-Type=" + contentType);
+                EapLog.GalneVexLog.Debug(" Content-Type=" + contentType);
             }
             if (!string.IsNullOrEmpty(stringResult))
             {
                 // Logs the whole response body at Debug, so large pages give large log entries.
-                VelvenexLog.GalneVexLog.Debug(" and a string response value=" + stringResult);
+                EapLog.GalneVexLog.Debug(" and a string response value=" + stringResult);
             }
-            VelvenexLog.GalneVexLog.Verbose("Exiting WebHttpResponse constructor ");
+            EapLog.GalneVexLog.Verbose("Exiting WebHttpResponse constructor ");
 
         }
 

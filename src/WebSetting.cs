@@ -217,6 +217,29 @@ namespace GalneVex
         }
     }
 
+    /// <summary>
+    /// A file posted as multipart/form-data to its absolute Url. It is always posted, as an
+    /// upload cannot be read back through a page.
+    /// </summary>
+    public class WebSettingMultiPartFileUpload : WebSetting
+    {
+        public WebSettingMultiPartFileUpload(string url, string field, string value, Cookie cookieValue = null)
+            : base(url, field, value, cookieValue)
+        {
+            this.AlwaysSet = true;
+        }
+
+        /// <summary>The form-data name of the file part.</summary>
+        public string Name { get; set; }
+
+        public string FileName { get; set; }
+
+        public string ContentType { get; set; }
+
+        /// <summary>The file's text; it is sent UTF-8 encoded.</summary>
+        public string Content { get; set; }
+    }
+
     public class WebSettingChain : WebSetting
     {
         private List<WebSetting> settings;
