@@ -360,7 +360,10 @@ namespace GalneVex
                         variable = new SnmpNSAPVariable(setting.Oid, setting.Value);
                         break;
                     case SnmpOidType.Gauge32:
-                        variable = new SnmpNSAPVariable(setting.Oid, setting.Value);
+                        variable = new SnmpUnsignedIntegerVariable(setting.Oid, uint.Parse(setting.Value, CultureInfo.InvariantCulture));
+                        break;
+                    case SnmpOidType.RealNumberString:
+                        variable = new SnmpOctetStringVariable(setting.Oid, setting.Value.ToRealNumberStringBytes());
                         break;
                 }
 
@@ -775,8 +778,8 @@ namespace GalneVex
             {
                 // An OID already answered from either cache is not sent again; matching is by OID
                 // alone, so two settings with one OID but different operations are treated as
-                // answered.
-                if (results.Find(x => x.Oid == setting.Oid) == null)
+                // answered. A walk counts as answered by the rows cached under its root.
+                if (results.Find(x => x.Oid == setting.Oid || (setting.GetOperation == SnmpGetOperationType.SnmpWalk && x.Oid.StartsWith(setting.Oid))) == null)
                 {
                     settingsToGet.Add(setting);
                     if (setting.GetOperation == SnmpGetOperationType.SnmpGetNext)
@@ -869,10 +872,21 @@ namespace GalneVex
                             SnmpSetting convertedSetting = this.GetSnmpSettingByVariable(returnVariable, originalSetting.Oidtype);
                             string workingCacheKey = this.GetDeviceCacheKey(device, originalSetting);
 
-                            this.deviceCache.Add(
-                                device.HostAddress,
-                                workingCacheKey,
-                                new SnmpVariableCollection { returnVariable });
+                            // The rows of a walk share the walk setting's key, so they are gathered
+                            // in one cached collection.
+                            SnmpVariableCollection walkRows = originalSetting.GetOperation == SnmpGetOperationType.SnmpWalk
+                                ? this.deviceCache.Find(device.HostAddress, workingCacheKey) : null;
+                            if (walkRows != null)
+                            {
+                                walkRows.Add(returnVariable);
+                            }
+                            else
+                            {
+                                this.deviceCache.Add(
+                                    device.HostAddress,
+                                    workingCacheKey,
+                                    new SnmpVariableCollection { returnVariable });
+                            }
                             results.Add(convertedSetting);
                             Manager.Log.DebugFormat("Snmp.GetSettingValue({0},{1})({2}) (device)", device.HostAddress, convertedSetting.Oid, convertedSetting.Value);
                         }

@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace GalneVex.Tests
+{
+    public class LoggingTests
+    {
+        [Fact]
+        public void GalneVexLogWritesUnderTheLogDirectory()
+        {
+            // Logging is set up once per application domain, so a fresh one starts it here.
+            string logDirectory = Path.Combine(Path.GetTempPath(), "galnevex-log-" + Guid.NewGuid().ToString("N"));
+            AppDomain domain = AppDomain.CreateDomain("logging", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("logDirectory", logDirectory);
+            domain.DoCallBack(WriteLogLine);
+            AppDomain.Unload(domain);
+            string file = Directory.GetFiles(Path.Combine(logDirectory, "EAP"), "*.log").Single();
+            Assert.Contains("logged through GalneVexLog", File.ReadAllText(file));
+        }
+
+        private static void WriteLogLine()
+        {
+            EapLog.InitializeLogging(AppDomain.CurrentDomain.BaseDirectory, (string)AppDomain.CurrentDomain.GetData("logDirectory"));
+            EapLog.GalneVexLog.Info("logged through GalneVexLog");
+        }
+    }
+}
