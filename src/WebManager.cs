@@ -230,9 +230,9 @@ namespace GalneVex
 
             // GET HTTP request also requires a WebClient
             var response = Get(device, url, setting.DeviceCredentials, setting.GetDelay, setting.KeepAlive, setting.AllowAutoRedirect, setting.Cookie);
-            // A response that is not HTML counts as a failure here; callers of this overload
-            // always receive a parsed document or an exception.
-            if (response == null || response.HtmlDocument == null)
+            // Only a missing response counts as a failure here; a text/csv response has no parsed
+            // document, and callers read its StringResult instead.
+            if (response == null)
             {
                 ThrowExceptionMessageWithLogging(new WebSettingException(string.Format("Failed to get valid document from {0}", url)));
             }

@@ -24,6 +24,8 @@ namespace PrinterStandIn
         {
             Agent.Start();
             servers.Add(new HttpServer(new IPEndPoint(Settings.Address, Settings.UsbPort), null, Handle));
+            servers.Add(new HttpServer(new IPEndPoint(Settings.Address, Settings.HttpPort), null, Handle));
+            servers.Add(new HttpServer(new IPEndPoint(Settings.Address, Settings.HttpsPort), Certificates.Create("localhost"), Handle));
             servers.ForEach(s => s.Start());
         }
 
@@ -40,7 +42,7 @@ namespace PrinterStandIn
                 return HandleUsb(request);
             }
 
-            return HttpResponse.Text("Not found", "text/plain", 404);
+            return HandlePage(request);
         }
 
         /// <summary>The computer a USB printer hangs on: /usb/&lt;device id&gt;/snmp carries SNMP messages.</summary>

@@ -16,8 +16,8 @@ namespace PrinterStandIn
         {
             var device = new Device(DeviceSettings.Parse(args));
             device.Start();
-            Console.WriteLine("Stand-in printer on {0}: SNMP udp/{1}, USB proxy http/{2}. Ctrl+C stops it.",
-                device.Settings.Address, device.Settings.SnmpPort, device.Settings.UsbPort);
+            Console.WriteLine("Stand-in printer on {0}: SNMP udp/{1}, web http/{2} and https/{3}, USB proxy http/{4}. Ctrl+C stops it.",
+                device.Settings.Address, device.Settings.SnmpPort, device.Settings.HttpPort, device.Settings.HttpsPort, device.Settings.UsbPort);
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
