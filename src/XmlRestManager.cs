@@ -1044,7 +1044,7 @@ namespace GalneVex
                 .ToDictionary(setting =>
                 {
                     TicketId setTicketId = new TicketId(setting.SetTicketId);
-                    if (setTicketId.Hint == null)
+                    if (!setTicketId.HasHint)
                     {
                         setTicketId.Hint = setting.ConfigItemId;
                     }
@@ -1223,9 +1223,10 @@ namespace GalneVex
                     else if (document == null && firstSetting.SetOperation != XmlRestOperationType.HttpDelete)
                     {
                         // Only settings with a set ticket feed the ticket's hints. Settings
-                        // without one are written afterwards by XPath into the generated document.
+                        // without one are written afterwards by XPath into the generated document,
+                        // or, in a group with no set ticket, into the device's own document.
                         var setTicketSettings = settings.Where(setting => setting.SetTicketId != null).ToList();
-                        document = GenerateSetXmlTicket(device, setTicketSettings);
+                        document = setTicketSettings.Count > 0 ? GenerateSetXmlTicket(device, setTicketSettings) : Get(device, firstSetting);
                     }
                     else if (firstSetting.SetOperation == XmlRestOperationType.HttpDelete)
                     {

@@ -23,6 +23,7 @@ namespace PrinterStandIn
         public void Start()
         {
             Agent.Start();
+            StartProbeResponder();
             servers.Add(new HttpServer(new IPEndPoint(Settings.Address, Settings.UsbPort), null, Handle));
             servers.Add(new HttpServer(new IPEndPoint(Settings.Address, Settings.HttpPort), null, Handle));
             servers.Add(new HttpServer(new IPEndPoint(Settings.Address, Settings.HttpsPort), Certificates.Create("localhost"), Handle));
@@ -32,6 +33,7 @@ namespace PrinterStandIn
         public void Stop()
         {
             Agent.Stop();
+            probeSocket?.Close();
             servers.ForEach(s => s.Stop());
         }
 
@@ -42,10 +44,10 @@ namespace PrinterStandIn
                 return HandleUsb(request);
             }
 
-            return HandlePage(request);
+            return request.Path.StartsWith("/dev/") || request.Path == DsmpPath ? HandleXml(request) : HandlePage(request);
         }
 
-        /// <summary>The computer a USB printer hangs on: /usb/&lt;device id&gt;/snmp carries SNMP messages.</summary>
+        /// <summary>The computer a USB printer hangs on: /usb/&lt;device id&gt;/snmp carries SNMP messages, /usb/&lt;device id&gt;/http?resourcePath= web requests.</summary>
         private HttpResponse HandleUsb(HttpRequest request)
         {
             string[] parts = request.Path.Split('/');
@@ -54,6 +56,11 @@ namespace PrinterStandIn
             {
                 byte[] reply = Agent.Process(request.Body);
                 return reply == null ? HttpResponse.Text("Refused", "text/plain", 403) : new HttpResponse { Body = reply, ContentType = "application/octet-stream" };
+            }
+            if (parts[3] == "http" && request.Query["resourcePath"] != null)
+            {
+                request.Path = "/" + request.Query["resourcePath"].TrimStart('/');
+                return Handle(request);
             }
             return HttpResponse.Text("Not found", "text/plain", 404);
         }
