@@ -6,6 +6,7 @@ namespace GalneVex
     using System.Net;
     using System.Net.Security;
     using System.Net.Sockets;
+    using System.Threading;
 
     /// <summary>
     /// Receives device events as HTTP requests over TLS (Singleton)
@@ -69,6 +70,8 @@ namespace GalneVex
         {
             Port = port;
             // Replaces any earlier listener, so only the most recent port is served.
+            // The dispatch loop blocked on the old one ends with it, so a new loop serves this one.
+            bool replaced = listener != null;
             if (listener != null)
             {
                 listener.Stop();
@@ -78,6 +81,10 @@ namespace GalneVex
             listener = new TcpListener(IPAddress.Any, port);
             listener.Start();
             Register(host, notify);
+            if (replaced)
+            {
+                ThreadPool.QueueUserWorkItem(WorkLoop);
+            }
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ namespace GalneVex
     using System.IO;
     using System.Net;
     using System.Net.Sockets;
+    using System.Threading;
 
     /// <summary>
     /// Receives device events over TCP (Singleton)
@@ -45,11 +46,9 @@ namespace GalneVex
             }
 
             StreamReader reader = new StreamReader(stream);
-            // Peek returns only the next character, or -1 at end of stream, so this array has that
-            // character's code as its length; a closed stream throws here.
-            char[] content = new char[reader.Peek()];
-            reader.Read(content, 0, content.Length);
-            eventInfo.List.Add(ContentKey, new string(content));
+            // Takes what has arrived of the message, up to the size of the receive buffer.
+            char[] content = new char[client.ReceiveBufferSize];
+            eventInfo.List.Add(ContentKey, new string(content, 0, reader.Read(content, 0, content.Length)));
 
             StreamWriter writer = new StreamWriter(stream);
             // The reply line carries the "TcpEventSink:" text before the status, so it is not a
@@ -73,6 +72,8 @@ namespace GalneVex
         {
             Port = port;
             // A new registration replaces the listener, so only the most recent port is served.
+            // The dispatch loop blocked on the old one ends with it, so a new loop serves this one.
+            bool replaced = listener != null;
             if (listener != null)
             {
                 listener.Stop();
@@ -82,6 +83,10 @@ namespace GalneVex
             listener = new TcpListener(IPAddress.Any, port);
             listener.Start();
             Register(host, notify);
+            if (replaced)
+            {
+                ThreadPool.QueueUserWorkItem(WorkLoop);
+            }
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ namespace GalneVex
 {
     using System.Net;
     using System.Net.Sockets;
+    using System.Threading;
     using System.Text;
 
     /// <summary>
@@ -65,6 +66,8 @@ namespace GalneVex
         {
             Port = port;
             // A new registration replaces the socket, so only the most recent port is bound.
+            // The dispatch loop blocked on the old one ends with it, so a new loop serves this one.
+            bool replaced = server != null;
             if (server != null)
             {
                 server.Close();
@@ -74,6 +77,10 @@ namespace GalneVex
             server = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             server.Bind(new IPEndPoint(IPAddress.Any, port));
             Register(host, notify);
+            if (replaced)
+            {
+                ThreadPool.QueueUserWorkItem(WorkLoop);
+            }
         }
 
         /// <summary>

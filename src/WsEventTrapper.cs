@@ -6,6 +6,8 @@ namespace GalneVex
     using System.Net;
     using System.ServiceModel;
     using System.ServiceModel.Channels;
+    using System.ServiceModel.Description;
+    using System.ServiceModel.Dispatcher;
     using System.Threading;
     using System.Xml.Linq;
     using log4net;
@@ -117,7 +119,7 @@ namespace GalneVex
             CustomBinding binding = new CustomBinding(new WSHttpBinding(SecurityMode.None));
             // Switches the message format to SOAP 1.2 with the 2004 addressing version.
             binding.Elements.Find<TextMessageEncodingBindingElement>().MessageVersion = MessageVersion.CreateVersion(EnvelopeVersion.Soap12, AddressingVersion.WSAddressingAugust2004);
-            service.AddServiceEndpoint(typeof(IEventSink), binding, serviceUri);
+            service.AddServiceEndpoint(typeof(IEventSink), binding, serviceUri).Behaviors.Add(new DeviceEventSelector());
             service.Open();
             Log.Debug("WsEventSink: service established");
         }
@@ -173,6 +175,35 @@ namespace GalneVex
                 }
 
                 return new ResponseMessage("WsEventSink: Message processed");
+            }
+        }
+
+        /// <summary>
+        /// Sends every message to DeviceEvent: Mono's dispatcher does not route messages to an
+        /// Action "*" operation by itself.
+        /// </summary>
+        private class DeviceEventSelector : IEndpointBehavior, IDispatchOperationSelector
+        {
+            public string SelectOperation(ref Message message)
+            {
+                return "DeviceEvent";
+            }
+
+            public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+            {
+                endpointDispatcher.DispatchRuntime.OperationSelector = this;
+            }
+
+            public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters)
+            {
+            }
+
+            public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
+            {
+            }
+
+            public void Validate(ServiceEndpoint endpoint)
+            {
             }
         }
 

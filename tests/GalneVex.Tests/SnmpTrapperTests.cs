@@ -39,11 +39,11 @@ namespace GalneVex.Tests
             StandIn.Device.SendTrap(port, "Paper jam");
             SnmpEventInfo trap = Next();
             Assert.Equal(IPAddress.Loopback, trap.Source);
-            Assert.Equal("Paper jam", trap.List[Device.AlertOid]);
-            Assert.Equal(Device.TrapOid, trap.List["1.3.6.1.6.3.1.1.4.1.0"]);
+            Assert.Equal("Paper jam", (string)trap.List[Device.AlertOid]);
+            Assert.Equal(Device.TrapOid, (string)trap.List["1.3.6.1.6.3.1.1.4.1.0"]);
 
             Assert.True(StandIn.Device.SendInform(port, "Toner low", 5000));
-            Assert.Equal("Toner low", Next().List[Device.AlertOid]);
+            Assert.Equal("Toner low", (string)Next().List[Device.AlertOid]);
 
             SnmpTrapper.Instance.Unregister();
             StandIn.Device.SendTrap(port, "After unregister");
@@ -71,7 +71,7 @@ namespace GalneVex.Tests
             };
             SnmpTrapper.Instance.Register(IPAddress.Loopback, credentials, received.Add);
             StandIn.Device.SendTrap(port, "Door open", new SnmpUser("shaaes", "shaauthpass", "aespriv123", SnmpAuthenticationAlgorithm.SHA, SnmpPrivacyAlgorithm.Aes));
-            Assert.Equal("Door open", Next().List[Device.AlertOid]);
+            Assert.Equal("Door open", (string)Next().List[Device.AlertOid]);
 
             // A wrong password is a bad message: the callback hears of it without the varbinds.
             StandIn.Device.SendTrap(port, "Door open", new SnmpUser("shaaes", "wrongpass1", "aespriv123", SnmpAuthenticationAlgorithm.SHA, SnmpPrivacyAlgorithm.Aes));
