@@ -122,6 +122,8 @@ namespace PrinterStandIn
         private void StartProbeResponder()
         {
             probeSocket = new UdpClient(new IPEndPoint(Settings.Address, Settings.ProbePort));
+            byte[] match = Encoding.UTF8.GetBytes("<d:ProbeMatch xmlns:d=\"urn:galnevex:discovery\"><d:Types>Printer</d:Types>"
+                + $"<d:XAddrs>http://{Settings.Address}:{Settings.HttpPort}/dev/network.xml</d:XAddrs><d:Name>standin</d:Name></d:ProbeMatch>");
             new Thread(() =>
             {
                 while (true)
@@ -130,8 +132,6 @@ namespace PrinterStandIn
                     try
                     {
                         probeSocket.Receive(ref sender);
-                        byte[] match = Encoding.UTF8.GetBytes("<d:ProbeMatch xmlns:d=\"urn:galnevex:discovery\"><d:Types>Printer</d:Types>"
-                            + $"<d:XAddrs>http://{Settings.Address}:{Settings.HttpPort}/dev/network.xml</d:XAddrs><d:Name>standin</d:Name></d:ProbeMatch>");
                         probeSocket.Send(match, match.Length, sender);
                     }
                     catch (Exception) when (probeSocket.Client == null)
