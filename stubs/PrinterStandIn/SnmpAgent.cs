@@ -178,7 +178,7 @@ namespace PrinterStandIn
                             else response.Variables.Add(new SnmpNoSuchObjectVariable(oid));
                             break;
                         case PduType.GetNext:
-                            SnmpVariable next = mib.Values.FirstOrDefault(v => new OidComparer().Compare(v.ObjectIdentifier, oid) > 0);
+                            SnmpVariable next = mib.Values.FirstOrDefault(v => mib.Comparer.Compare(v.ObjectIdentifier, oid) > 0);
                             if (next != null) response.Variables.Add(next);
                             else if (v1) error = SnmpErrorStatus.NoSuchName;
                             else response.Variables.Add(new SnmpEndOfMibViewVariable(oid));
