@@ -122,11 +122,11 @@ Content-Disposition: form-data; name=""xml_request""
       if (setting.DomainNameHint != null)
       {
         // The name hint is applied only when the path lies under DomainListXpath. The index hint
-        // is not limited that way.
+        // is not limited that way. Domain names are matched in upper case, as a new one is written.
         if (xpath.Contains(DomainListXpath))
         {
           xpath = xpath.Replace("/DomainList/Domain", 
-              string.Format("/DomainList/Domain[@Name='{0}']", setting.DomainNameHint));
+              string.Format("/DomainList/Domain[@Name='{0}']", setting.DomainNameHint.ToUpper()));
         }
       }
       else if (setting.DomainIndexHint > 1)
@@ -372,10 +372,8 @@ Content-Disposition: form-data; name=""xml_request""
       var element = document.XPathSelectElement(GenerateXPath(setting));
       if (element == null)
       {
-        // This permanently clears the caller's DomainNameHint. A missing element under the domain
-        // list returns null rather than throwing, which lets SetSettingValue go on and cache the
-        // value.
-        setting.DomainNameHint = null;
+        // A missing element under the domain list returns null rather than throwing, which lets
+        // SetSettingValue go on and cache the value.
         if (GenerateXPath(setting).Contains(DomainListXpath))
         {
           Log.DebugFormat("Dsmp.GetSettingValue ("

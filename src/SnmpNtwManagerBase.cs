@@ -82,10 +82,9 @@ namespace GalneVex
         /// </remarks>
         public virtual SnmpVariableCollection Walk(DeviceAddress device, string oid, int timeout)
         {
+            SnmpVariableCollection result = new SnmpVariableCollection();
             try
             {
-                SnmpVariableCollection result = new SnmpVariableCollection();
-
                 // Each GET NEXT of the walk gets twice the caller's timeout, so a timeout of 500
                 // ms becomes 1000 ms per step.
                 timeout = 2 * timeout;
@@ -96,10 +95,8 @@ namespace GalneVex
 
                 EapLog.GalneVexLog.Verbose(Manager + @".Walk device address=" + device.HostAddress + @" rootoid=" + oid + @" timeout=" + timeout);
 
-                // A plain prefix test ends the walk: root "1.3.6.1.2" also matches
-                // "1.3.6.1.20...", so sibling subtrees whose numbers start with the same digits
-                // are collected too.
-                while (snmpResponse[0].ObjectIdentifier.StartsWith(oid))
+                // The walk takes only OIDs under the root (root and a dot) and ends at endOfMibView.
+                while (snmpResponse[0].ObjectIdentifier.StartsWith(oid + ".") && !(snmpResponse[0] is SnmpEndOfMibViewVariable))
                 {
                     result.Add(snmpResponse[0]);
                     // Each step asks for the successor of the last OID returned; a device that
@@ -107,6 +104,11 @@ namespace GalneVex
                     snmpResponse = Manager.GetNext(device.HostAddress, snmpResponse[0].ObjectIdentifier, timeout);
                 }
 
+                return result;
+            }
+            catch (SnmpManagementException e) when (e.SnmpMessage?.PDU?.ErrorStatus == SnmpErrorStatus.NoSuchName)
+            {
+                // In v1 a GET NEXT past the last object answers noSuchName: the end of the MIB.
                 return result;
             }
             catch (Exception e)

@@ -61,23 +61,26 @@ namespace GalneVex
         }
 
         /// <summary>
-        /// Walks the subtree under oid by repeated GetNext until a returned OID no longer starts
-        /// with oid.
+        /// Walks the subtree under oid by repeated GetNext until a returned OID is no longer under
+        /// oid (oid and a dot), or is endOfMibView, or a v1 GetNext answers noSuchName.
         /// </summary>
         public SnmpVariableCollection Walk(DeviceAddress device, String oid, Int32 timeout)
         {
+            SnmpVariableCollection variableCollection = new SnmpVariableCollection();
             try
             {
                 EapLog.GalneVexLog.Verbose("USB Snmp.Walk device address=" + device.HostAddress + " rootoid=" + oid + " timeout=" + timeout);
-                SnmpVariableCollection variableCollection = new SnmpVariableCollection();
                 SnmpVariableCollection vars = GetNext(device, oid, timeout);
-                // This is a plain string prefix test, so "1.3.6.1.2" also matches "1.3.6.1.20". A
-                // null response ends the walk with an exception.
-                while (vars[0].ObjectIdentifier.StartsWith(oid))
+                // A null response ends the walk with an exception.
+                while (vars[0].ObjectIdentifier.StartsWith(oid + ".") && !(vars[0] is SnmpEndOfMibViewVariable))
                 {
                     variableCollection.Add(vars[0]);
                     vars = GetNext(device, vars[0].ObjectIdentifier, timeout);
                 }
+                return variableCollection;
+            }
+            catch (SnmpSettingException e) when (e.Message.StartsWith(SnmpErrorStatus.NoSuchName + " "))
+            {
                 return variableCollection;
             }
             catch (Exception e)

@@ -110,8 +110,14 @@ namespace GalneVex
         {
             Log.DebugFormat("WsEventSink: Register host{0} with uri {1}", host, serviceUri);
             // The callback is registered and the loop started before the service opens, so the
-            // loop is already waiting on the trigger.
+            // loop is already waiting on the trigger. Unregister() ended the loop and closed the
+            // service, so a new loop serves this registration.
+            bool restart = service != null && service.State == CommunicationState.Closed;
             Register(host, notify);
+            if (restart)
+            {
+                ThreadPool.QueueUserWorkItem(WorkLoop);
+            }
 
             // WCF creates the EventSink instances itself, and they reach the queue through the
             // static Instance.

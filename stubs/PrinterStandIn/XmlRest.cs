@@ -33,6 +33,9 @@ namespace PrinterStandIn
   <DeviceInfo SerialNumber=""SN0001"" Model=""Stand-in"" />
   <NetworkSettings HostName=""standin"" IdleTimeout=""90"" />
   <Contact>admin@example.com</Contact>
+  <AuthenticationSettings><DeviceKrb5Info><DomainList PartialList=""false"">
+    <Domain Name=""EXAMPLE.COM""><Krb5AccessInfo ServerName=""kdc.example.com"" Port=""88"" AlternateDomain="""" /></Domain>
+  </DomainList></DeviceKrb5Info></AuthenticationSettings>
 </MfpRecord>");
 
         private HttpResponse HandleXml(HttpRequest request)

@@ -32,6 +32,19 @@ namespace GalneVex.Tests
         }
 
         [Fact]
+        public void AddsTheKerberosDomainNamedByTheHint()
+        {
+            var manager = new DsmpManager();
+            var setting = Setting("MfpRecord.AuthenticationSettings.DeviceKrb5Info.DomainList.Domain.Krb5AccessInfo", "ServerName", "kdc.corp.local");
+            setting.DomainNameHint = "corp.local";
+            manager.SetSettingValue(StandIn.Address, setting);
+            manager.WriteBackCache(StandIn.Address);
+            var domain = Assert.Single(StandIn.Device.MfpRecord.Descendants("Domain"));
+            Assert.Equal("CORP.LOCAL", (string)domain.Attribute("Name"));
+            Assert.Equal("kdc.corp.local", (string)domain.Element("Krb5AccessInfo").Attribute("ServerName"));
+        }
+
+        [Fact]
         public void DssControlFollowsTheServerAddress()
         {
             var credentials = new NetLibDeviceCredentials { AdminPassword = StandIn.Device.Settings.AdminPassword };

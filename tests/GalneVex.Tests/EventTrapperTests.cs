@@ -97,5 +97,17 @@ namespace GalneVex.Tests
             WsEventTrapper.Instance.Unregister();
             Assert.ThrowsAny<Exception>(() => StandIn.Device.SendSoapEvent(uri, "<Alert/>"));
         }
+
+        [Fact]
+        public void SoapEventsArriveAgainAfterReregistering()
+        {
+            string uri = $"http://127.0.0.1:{StandIn.FreePort()}/events", again = $"http://127.0.0.1:{StandIn.FreePort()}/again";
+            WsEventTrapper.Instance.Register(StandIn.Device.Settings.Address, received.Add, uri);
+            WsEventTrapper.Instance.Unregister();
+            WsEventTrapper.Instance.Register(StandIn.Device.Settings.Address, received.Add, again);
+            Assert.Contains("WsEventSink: Message processed", StandIn.Device.SendSoapEvent(again, "<Alert><Code>PaperJam</Code></Alert>"));
+            Assert.Equal("PaperJam", ((XElement)Next().List[EventTrapper.ContentKey]).Value);
+            WsEventTrapper.Instance.Unregister();
+        }
     }
 }

@@ -32,6 +32,23 @@ namespace GalneVex.Tests
             Assert.Equal(first.OrderBy(s => s), second.OrderBy(s => s));
         }
 
+        [Theory]
+        [InlineData(SnmpVersionType.SnmpVersion1, false)]
+        [InlineData(SnmpVersionType.SnmpVersion2C, false)]
+        [InlineData(SnmpVersionType.SnmpVersion1, true)]
+        [InlineData(SnmpVersionType.SnmpVersion2C, true)]
+        public void WalkTakesOnlyTheSubtreeAndEndsAtTheEndOfTheMib(SnmpVersionType version, bool usb)
+        {
+            DeviceAddress address = usb ? SnmpUsbTests.Usb() : StandIn.Address;
+            var emptyColumn = Setting("1.3.6.1.2.1.43.8.2.1.1", version);
+            var lastSubtree = Setting("1.3.6.1.4.1.99999.2", version);
+            emptyColumn.GetOperation = lastSubtree.GetOperation = SnmpGetOperationType.SnmpWalk;
+            var rows = new SnmpManager().GetSettingValue(address, new List<SnmpSetting> { emptyColumn, Setting("1.3.6.1.2.1.1.5.0", version) });
+            Assert.Equal(new[] { "1.3.6.1.2.1.1.5.0" }, rows.Select(r => r.Oid));
+            rows = new SnmpManager().GetSettingValue(address, new List<SnmpSetting> { lastSubtree });
+            Assert.Equal(new[] { ".1.0", ".2.0", ".3.0", ".4.0" }.Select(row => lastSubtree.Oid + row), rows.Select(r => r.Oid));
+        }
+
         [Fact]
         public void GetNextReturnsTheFollowingObject()
         {

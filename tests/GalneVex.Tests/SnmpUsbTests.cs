@@ -7,7 +7,7 @@ namespace GalneVex.Tests
 {
     public class SnmpUsbTests
     {
-        private static DeviceAddress Usb(string deviceId = null) => new DeviceAddress
+        internal static DeviceAddress Usb(string deviceId = null) => new DeviceAddress
         {
             HostAddress = $"localhost:{StandIn.Device.Settings.UsbPort}/usb/{deviceId ?? StandIn.Device.Settings.UsbDeviceId}"
         };
