@@ -70,7 +70,7 @@ namespace GalneVex
         static bool IsRawSmartDeviceAddress(string address)
         {
             return !String.IsNullOrEmpty(address) &&
-                Regex.IsMatch(address, "usb" + @"." + PcHostPattern + @"." + PortPattern + @"." + DeviceIdPattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                Regex.IsMatch(address, "^usb" + @"\." + PcHostPattern + @"\." + PortPattern + @"\." + DeviceIdPattern + "$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
     }
 }

@@ -145,8 +145,6 @@ namespace GalneVex
                     return;
                 }
 
-                loggingInitialized = true;
-
                 string _eapLogConfigFilePath = null;
                 if (configDirectory == null)
                 {
@@ -223,6 +221,9 @@ namespace GalneVex
                 eapMPSBillingLog = LogManager.GetLogger("EapMPSBilling");
                 eapWsEventingLog = LogManager.GetLogger("EapWsEventing");
                 mcoTranslationLog = LogManager.GetLogger("McoTranslation");
+
+                // Set only once setup has succeeded, so a failed setup is tried again on the next call.
+                loggingInitialized = true;
 
                 
             }

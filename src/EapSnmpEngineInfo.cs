@@ -37,12 +37,12 @@ namespace GalneVex
             get
             {
                 // Advances the engine time by the whole seconds elapsed since the last read, so
-                // the caller's v3 time stays near the device's; fractions are dropped, for example
-                // 2.9 s adds 2.
-                snmpEngineInfo.Time += (int)(new TimeSpan(DateTime.Now.Ticks - discoverTime)).TotalSeconds;
-                // Resets the reference point on every read, so the seconds dropped by truncation
-                // are lost and the engine time can fall behind over many reads.
-                discoverTime = DateTime.Now.Ticks;
+                // the caller's v3 time stays near the device's, for example 2.9 s adds 2.
+                int seconds = (int)(new TimeSpan(DateTime.Now.Ticks - discoverTime)).TotalSeconds;
+                snmpEngineInfo.Time += seconds;
+                // The reference point moves by the seconds added, so the fraction left over
+                // counts towards the next read.
+                discoverTime += seconds * TimeSpan.TicksPerSecond;
                 return snmpEngineInfo;
             }
         }

@@ -39,7 +39,7 @@ namespace GalneVex
         {
             // Ignore the expect100Continue issue. See http://msdn.microsoft.com/en-us/library/system.net.httpwebrequest.expect100continue.aspx for more info
             ServicePointManager.Expect100Continue = false;
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
+            ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
         }
 
         private void InitializeTlsValidationDelegate()
@@ -65,7 +65,7 @@ namespace GalneVex
                     ServicePointManager.Expect100Continue = false;
                     ServicePointManager.SecurityProtocol =
                         (SecurityProtocolType)
-                        (SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 |
+                        (SecurityProtocolType.Tls | SecurityProtocolType.Tls11 |
                          SecurityProtocolType.Tls12);
                 }
 
@@ -111,7 +111,10 @@ namespace GalneVex
         {
             bool flagDeviceForTlsValidation;
             var requestedHost = ((HttpWebRequest)sender).RequestUri.Host;
-            deviceTlsValidationFlags.TryGetValue(requestedHost, out flagDeviceForTlsValidation);
+            lock (DeviceTlsValidationFlagsLock)
+            {
+                deviceTlsValidationFlags.TryGetValue(requestedHost, out flagDeviceForTlsValidation);
+            }
             if (!flagDeviceForTlsValidation)
             {
                 return true;

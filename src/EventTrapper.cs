@@ -99,14 +99,26 @@ namespace GalneVex
                     return;
                 }
 
-                // Read without taking the lock used by Register and Unregister, so it can run
-                // while those change the dictionary; an exception from that ends the loop through
-                // the catch below.
-                if (registrations.ContainsKey(eventInfo.Source))
+                // Read under the lock used by Register and Unregister.
+                EventNotify notify;
+                lock (registrations)
+                {
+                    registrations.TryGetValue(eventInfo.Source, out notify);
+                }
+
+                // An event with no content, such as a bad request, is not passed on.
+                if (notify != null && eventInfo.List[ContentKey] != null)
                 {
                     // The callback runs on this pool thread, and the next receive is queued only
-                    // after it returns.
-                    registrations[eventInfo.Source].Invoke(eventInfo);
+                    // after it returns; a failing callback does not end the loop.
+                    try
+                    {
+                        notify.Invoke(eventInfo);
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("EventSink: callback failed", e);
+                    }
                 }
                 else
                 {
@@ -120,8 +132,8 @@ namespace GalneVex
             }
             catch (Exception e)
             {
-                // Any exception stops the loop, because the next receive is queued only on
-                // success; it is logged at debug level only.
+                // A failed receive stops the loop, because the next receive is queued only on
+                // success; that is how a stopped listener ends it, so it is logged at debug level.
                 Log.DebugFormat("EventSink: {0}:{1}", this, e.Message);
             }
         }
@@ -172,11 +184,14 @@ namespace GalneVex
 
             // Only the first registration starts the loop. The flag is never cleared, so once the
             // loop has exited, new registrations do not start it again.
-            if (!workerThreadStarted)
+            lock (registrations)
             {
-                Log.Debug("EventSink: starting worker thread");
-                ThreadPool.QueueUserWorkItem(WorkLoop, registrations);
-                workerThreadStarted = true;
+                if (!workerThreadStarted)
+                {
+                    Log.Debug("EventSink: starting worker thread");
+                    ThreadPool.QueueUserWorkItem(WorkLoop, registrations);
+                    workerThreadStarted = true;
+                }
             }
 
             Log.Debug("EventSink: Callback registeration completed.");
@@ -223,9 +238,7 @@ namespace GalneVex
         public void Dispose()
         {
             Dispose(true);
-            // Passes the trigger instead of this object, so this object's finalizer is not
-            // suppressed and still runs.
-            GC.SuppressFinalize(shutdownTrigger);
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 namespace GalneVex
@@ -174,7 +175,7 @@ namespace GalneVex
                 catch (EapNetworkTimeoutException exception)
                 {
                     SetExceptionInSettings(settings, exception);
-                    settingsErrorList.AddRange(settings);
+                    settingsErrorList.AddRange(settings.Except(settingsErrorList).ToList());
                     break;
                 }
                 catch (Exception exception)

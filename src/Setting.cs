@@ -173,6 +173,8 @@ namespace GalneVex
             catch (Exception e)
             {
                 Log.Error("Unexpected exception obfuscating passwords: " + e.Message);
+                // Text that could not be masked is not returned, so no password reaches the log.
+                obfuscatedValue = passwordConstant;
             }
 
             return obfuscatedValue;
@@ -221,6 +223,8 @@ namespace GalneVex
             catch (Exception e)
             {
                 Log.Error("Unexpected exception obfuscating passwords: " + e.Message);
+                // Text that could not be masked is not returned, so no password reaches the log.
+                obfuscatedValue = passwordConstant;
             }
 
             return obfuscatedValue;

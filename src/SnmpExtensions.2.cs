@@ -162,7 +162,7 @@ namespace GalneVex
         public static byte[] ToRealNumberStringBytes(this string value)
         {
             var fval = 0.0f;
-            if (!float.TryParse(value, out fval))
+            if (!float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out fval))
             {
                 throw new SnmpSettingException("Invalid integer string (" + value + ")");
             }
@@ -198,7 +198,7 @@ namespace GalneVex
                     bytes[i/2] = Convert.ToByte(value.Substring(i, 2), 16);
                 }
             }
-            catch (ArgumentOutOfRangeException e)
+            catch (Exception e) when (e is ArgumentOutOfRangeException || e is FormatException)
             {
                 throw new SnmpSettingException("Value must be an ASCII encoded hex string", e);
             }

@@ -445,8 +445,7 @@ namespace GalneVex
                 {                    
                     // When any walk is present, walks run one by one and plain Gets are then sent
                     // as one multi-OID request. GetNext settings in a mixed list are dropped on
-                    // this path, while with no walk they are sent as plain Gets in the batch
-                    // below.
+                    // this path, while with no walk each is sent as a GetNext below.
                     if (settings.Exists(a => a.GetOperation == SnmpGetOperationType.SnmpWalk))
                     {
                         List<SnmpSetting> snmpWalkSettings = settings.FindAll(a => a.GetOperation == SnmpGetOperationType.SnmpWalk);
@@ -484,10 +483,18 @@ namespace GalneVex
                     }
                     else
                     {
-                        snmpResult = manager.Get(
+                        string[] getOids = settings.Where(setting => setting.GetOperation != SnmpGetOperationType.SnmpGetNext).Select(setting => setting.Oid).ToArray();
+                        snmpResult = getOids.Length == 0 ? new SnmpVariableCollection() : manager.Get(
                             device, 
-                            settings.Select(setting => setting.Oid).ToArray(),
+                            getOids,
                             settings.First().Timeout.TimeoutMillis);
+                        foreach (SnmpSetting setting in settings.FindAll(a => a.GetOperation == SnmpGetOperationType.SnmpGetNext))
+                        {
+                            foreach (SnmpVariable item in manager.GetNext(device, setting.Oid, settings.First().Timeout.TimeoutMillis))
+                            {
+                                snmpResult.Add(item);
+                            }
+                        }
                     }
                 }
             }

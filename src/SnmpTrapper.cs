@@ -14,6 +14,7 @@ namespace GalneVex
         protected static readonly ILog Log = EapLog.GalneVexLog;
         private TrapListener listener;
         private Dictionary<IPAddress, SnmpEventNotify> registrations;
+        private Dictionary<IPAddress, EventHandler<NotificationUserEventArgs>> notificationUsers;
         private static AutoResetEvent trigger;
 
         private static readonly SnmpTrapper singletonInstance = new SnmpTrapper();
@@ -25,6 +26,7 @@ namespace GalneVex
         private SnmpTrapper()
         {
             this.registrations = new Dictionary<IPAddress, SnmpEventNotify>();
+            this.notificationUsers = new Dictionary<IPAddress, EventHandler<NotificationUserEventArgs>>();
             trigger = new AutoResetEvent(false);
 
             this.listener = new TrapListener();
@@ -90,6 +92,16 @@ namespace GalneVex
                     }
                     Log.DebugFormat("received NOTIFY message from {0}:{1}", nea.RemoteAddress, nea.RemotePort);
                 }
+                else if (ea.GetType() == typeof(TrapEventArgs))
+                {
+                    TrapEventArgs tea = ea as TrapEventArgs;
+                    info.Source = System.Net.IPAddress.Parse(tea.RemoteAddress);
+                    foreach (SnmpVariable varbind in tea.Trap.Variables)
+                    {
+                        info.List[varbind.ObjectIdentifier] = varbind.ToString();
+                    }
+                    Log.DebugFormat("received TRAP message from {0}:{1}", tea.RemoteAddress, tea.RemotePort);
+                }
                 else if (ea.GetType() == typeof(TrapListenerNetworkErrorArgs))
                 {
                     TrapListenerNetworkErrorArgs nea = ea as TrapListenerNetworkErrorArgs;
@@ -124,7 +136,7 @@ namespace GalneVex
             }
             catch (Exception e)
             {
-                Log.Error(e.Message);
+                Log.Error(e.Message, e);
             }
             trigger.Set();
         }
@@ -134,7 +146,13 @@ namespace GalneVex
             NetLibDeviceCredentials credentials,
             SnmpEventNotify callback)
         {
-            this.listener.NotificationUser += (sender, ea) => {
+            // Each device's handler answers only for notifications from that device, and is
+            // removed when the device is unregistered.
+            EventHandler<NotificationUserEventArgs> handler = (sender, ea) => {
+                if (!device.Equals(System.Net.IPAddress.Parse(ea.RemoteAddress)))
+                {
+                    return;
+                }
                 ea.User = new SnmpUser(
                     credentials.SnmpV3Username,
                     credentials.SnmpV3AuthenticationPassword,
@@ -143,6 +161,8 @@ namespace GalneVex
                     credentials.SnmpV3PrivacyProtocol.ToNtw());
                 ea.Context.Name = credentials.SnmpV3ContextName;
             };
+            this.notificationUsers[device] = handler;
+            this.listener.NotificationUser += handler;
 
             this.Register(device, callback);
         }
@@ -162,6 +182,11 @@ namespace GalneVex
         public void Unregister(System.Net.IPAddress device)
         {
             this.registrations.Remove(device);
+            if (this.notificationUsers.TryGetValue(device, out EventHandler<NotificationUserEventArgs> handler))
+            {
+                this.listener.NotificationUser -= handler;
+                this.notificationUsers.Remove(device);
+            }
             if(this.registrations.Count == 0)
             {
                 this.listener.PortBindings.Clear();
@@ -171,6 +196,11 @@ namespace GalneVex
         public void Unregister()
         {
             this.registrations.Clear();
+            foreach (EventHandler<NotificationUserEventArgs> handler in this.notificationUsers.Values)
+            {
+                this.listener.NotificationUser -= handler;
+            }
+            this.notificationUsers.Clear();
             this.listener.PortBindings.Clear();
         }
     }

@@ -10,14 +10,13 @@ namespace GalneVex
     public abstract class SnmpUsbManagerBase : IDisposable
     {
         /// <summary>
-        /// Shared by every instance and subclass, so request IDs are unique across managers but the
-        /// increment is not synchronized.
+        /// Shared by every instance and subclass, so request IDs are unique across managers.
         /// </summary>
         protected static Int32 RequestId = 1;
         /// <summary>
         /// Each read returns the current ID and advances it, so every access uses up one ID.
         /// </summary>
-        public int RequestID => RequestId++;
+        public int RequestID => System.Threading.Interlocked.Increment(ref RequestId) - 1;
 
         public IPEndPoint LocalEndPoint { get; set; }
 
@@ -144,8 +143,8 @@ namespace GalneVex
                 }
                 else if (e.Status == WebExceptionStatus.ProtocolError)
                 {
-                    // A ProtocolError with no response or with some other status code is not
-                    // rethrown, and the method returns null.
+                    // A ProtocolError with no response or with some other status code is
+                    // thrown as a network error.
                     HttpWebResponse webResponse = (HttpWebResponse)e.Response;
                     if (webResponse != null)
                     {
@@ -169,6 +168,8 @@ namespace GalneVex
                             throw new EapNetworkException(errorMessage, e);
                         }
                     }
+                    EapLog.GalneVexLog.ErrorFormat(message, e.Status);
+                    throw new EapNetworkException(message, e);
                 }
                 else
                 {

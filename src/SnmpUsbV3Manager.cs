@@ -34,14 +34,16 @@ namespace GalneVex
         }
 
         /// <summary>
-        /// Drops the cached engine info so the next request discovers it again. This does not take
-        /// the cache lock.
+        /// Drops the cached engine info so the next request discovers it again.
         /// </summary>
         public void RemoveEngineInfo(DeviceAddress device)
         {
-            if (engineInfoCache.ContainsKey(device.HostAddress))
+            lock (engineInfoCache)
             {
-                engineInfoCache.Remove(device.HostAddress);
+                if (engineInfoCache.ContainsKey(device.HostAddress))
+                {
+                    engineInfoCache.Remove(device.HostAddress);
+                }
             }
             EapLog.GalneVexLog.DebugFormat("  {0}.RemoveEngineInfo({1}) - {2} engine info entries left in cache after remove", this, device.HostAddress, engineInfoCache.Count);
         }
@@ -73,14 +75,17 @@ namespace GalneVex
                         getRequest.Encode(),
                         timeout
                     );
+                    if (snmpErrorResult == null)
+                    {
+                        return null;
+                    }
                     getRequest.Decode(snmpErrorResult);
 
                     engineInfoCache.Add(device.HostAddress, new EapSnmpEngineInfo(getRequest.Header.AuthoritiveEngineInformation));
                 }
-            }
 
-            // Read outside the lock; this works while the entry is not removed in the meantime.
-            return engineInfoCache[device.HostAddress].EngineInfo;
+                return engineInfoCache[device.HostAddress].EngineInfo;
+            }
         }
 
         protected override SnmpVariableCollection GetSnmpVariableCollection(DeviceAddress device, CommonPduBase pdu, int timeout)
@@ -90,6 +95,10 @@ namespace GalneVex
             var request = new SnmpVersion3();
 
             request.Header.AuthoritiveEngineInformation = GetAuthoritativeEngineInformation(device, timeout);
+            if (request.Header.AuthoritiveEngineInformation == null)
+            {
+                return response;
+            }
 
             // The context engine ID must equal the authoritative engine ID, or the agent rejects
             // the request.

@@ -6,6 +6,7 @@ namespace GalneVex
     using System.Net;
     using System.Net.Security;
     using System.Net.Sockets;
+    using System.Security.Authentication;
     using System.Threading;
 
     /// <summary>
@@ -39,16 +40,29 @@ namespace GalneVex
 
             EventInfo eventInfo = new EventInfo();
             TcpClient client = listener.AcceptTcpClient();
-            // The TcpClient and SslStream are not closed here; ParseHttpHeader closes the stream
-            // through its writer only on the success path.
+            // The connection is closed once the request is read, whatever its outcome.
             SslStream sslStream = new SslStream(client.GetStream());
             IPEndPoint remoteEndPoint = client.Client.RemoteEndPoint as IPEndPoint;
-            // A certificate with this subject must be in the current user's store; if none is
-            // found the value is null and the handshake fails.
-            sslStream.AuthenticateAsServer(GetCertificateBySubject("SPIJetDirectCert"));
-            // ParseHttpHeader returns null for a bad request, so a null content is still passed on
-            // as an event.
-            eventInfo.List.Add(ContentKey, ParseHttpHeader(sslStream));
+            try
+            {
+                // A certificate with this subject must be in the current user's store; if none is
+                // found the value is null and the handshake fails.
+                sslStream.AuthenticateAsServer(GetCertificateBySubject("SPIJetDirectCert"));
+                // ParseHttpHeader returns null for a bad request; a null content is not passed on
+                // as an event.
+                eventInfo.List.Add(ContentKey, ParseHttpHeader(sslStream));
+            }
+            catch (Exception e) when (e is IOException || e is AuthenticationException)
+            {
+                // A failed handshake or a peer gone early gives no content.
+                Log.DebugFormat("Failed to read an event: {0}", e.Message);
+                eventInfo.List[ContentKey] = null;
+            }
+            finally
+            {
+                client.Close();
+            }
+
             if (remoteEndPoint != null)
             {
                 eventInfo.Source = remoteEndPoint.Address;
@@ -110,10 +124,10 @@ namespace GalneVex
             StreamWriter writer = new StreamWriter(stream);
             writer.AutoFlush = true;
 
-            // ReadLine returns null when the peer closes, and the Split then throws.
+            // ReadLine returns null when the peer closes, which is a bad request too.
             string line = reader.ReadLine();
-            string[] requestLine = line.Split(' ');
-            if (requestLine.Length != 3)
+            string[] requestLine = line?.Split(' ');
+            if (requestLine?.Length != 3)
             {
                 Log.Debug("Unsupported protocol version received from");
                 writer.WriteLine("HTTP/1.1 400 BAD REQUEST" + Environment.NewLine);
@@ -137,12 +151,12 @@ namespace GalneVex
             }
 
             Dictionary<string, string> headers = new Dictionary<string, string>();
-            // The header loop ends only on a blank line; a stream that ends early gives null,
-            // which is not equal to an empty string, and the Split then throws.
+            // The header loop ends on a blank line; a stream that ends early gives null, which
+            // is a bad request.
             while ((line = reader.ReadLine()) != string.Empty)
             {
-                string[] header = line.Split(new[] { ':' }, 2);
-                if (header.Length != 2)
+                string[] header = line?.Split(new[] { ':' }, 2);
+                if (header?.Length != 2)
                 {
                     Log.DebugFormat("Improper header received ({0})", line);
                     writer.WriteLine("HTTP/1.1 400 BAD REQUEST" + Environment.NewLine);
@@ -165,7 +179,8 @@ namespace GalneVex
             string body = reader.ReadLine();
             if (reader.Peek() > 0)
             {
-                while ((line = reader.ReadLine()) != string.Empty)
+                // The body ends on a blank line or when the peer closes.
+                while (!string.IsNullOrEmpty(line = reader.ReadLine()))
                 {
                     body += line;
                 }

@@ -24,7 +24,7 @@ namespace GalneVex
         public override string ToString()
         {
             TimeSpan t = DateTime.Now - start;
-            return string.Format("{0:mm\\:ss\\.fff} (h:mm:ss.fff) elapsed", t);
+            return string.Format("{0:h\\:mm\\:ss\\.fff} (h:mm:ss.fff) elapsed", t);
         }
     }
 }

@@ -20,9 +20,9 @@ namespace GalneVex
         /// <remarks>
         /// For a checkbox the <c>value</c> sets its checked state (true if it
         /// cannot be parsed). For a radio button, the option of the same group
-        /// whose value matches is checked and all others are unchecked.
-        /// For all elements except checkboxes the <c>value</c> is also stored in the
-        /// value attribute.
+        /// whose value matches is checked and the group's others are unchecked.
+        /// For all elements except checkboxes and radio buttons the <c>value</c> is
+        /// also stored in the value attribute.
         /// </remarks>
         public static void SetValue(this IHtmlElement element, string value)
         {
@@ -41,8 +41,8 @@ namespace GalneVex
                 var radio = element.AsHtmlInputElement;
                 if (name != null)
                 {
-                    // Walks every element of the form. Each one is cast to an input, and all the
-                    // others, including inputs outside the group, get Checked = false.
+                    // Walks every element of the form. Each one is cast to an input, and the
+                    // other options of the same group get Checked = false.
                     foreach (IHtmlElement c in radio.Form)
                     {
                         var option = c.AsHtmlInputElement;
@@ -52,16 +52,15 @@ namespace GalneVex
                             option.Value = value;
                             option.Checked = true;
                         }
-                        else
+                        else if (name.Equals(option.Name))
                         {
                             option.Checked = false;
                         }
                     }
                 }
+                return;
             }
 
-            // Radio elements also land here after their group is updated, so the element's own
-            // value attribute is overwritten.
             element.SetAttribute("value", value);
         }
 
@@ -87,11 +86,10 @@ namespace GalneVex
                 var radio = element.AsHtmlInputElement;
                 if (name != null)
                 {
-                    // Returns the value of the first checked input anywhere in the form, not only
-                    // in this radio group.
+                    // Returns the value of the checked input of this radio group.
                     foreach (IHtmlElement c in radio.Form)
                     {
-                        if (c.AsHtmlInputElement.Checked)
+                        if (name.Equals(c.AsHtmlInputElement.Name) && c.AsHtmlInputElement.Checked)
                         {
                             return (string)c.GetAttribute("value");
                         }

@@ -772,12 +772,13 @@ namespace GalneVex
 
                         // The filename sent is always file.pfx, whatever the content.
                         textWriter.WriteLine("Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"", name, "file.pfx");
-                        textWriter.WriteLine("Content-Type: {0}", aSettingStream.ContentType);
+                        // A file field with no setting is posted empty, as a browser does.
+                        textWriter.WriteLine("Content-Type: {0}", aSettingStream?.ContentType ?? "application/octet-stream");
                         textWriter.WriteLine(); //indicates the end of the header
 
                         textWriter.Flush();
 
-                        binaryWriter.Write(aSettingStream.Content);
+                        binaryWriter.Write(aSettingStream?.Content ?? new byte[0]);
                         binaryWriter.Flush();
 
                         // The CRLF after the binary content ends the part, so the next boundary
@@ -1017,7 +1018,7 @@ namespace GalneVex
                 // Do not POST setting if:
                 // 1) the getOnly property is set on the config item
                 // 2) the setting is already set on the device
-                if (!setting.AlwaysSet && GetSettingValue(device, setting).Equals(setting.Value))
+                if (!setting.AlwaysSet && string.Equals(GetSettingValue(device, setting), setting.Value))
                 {
                     Log.DebugFormat("Web.SetSettingValue ({0}, {1}, {2}) (already set)", device.HostAddress, setting.Id, setting.ObfuscateLogValue(setting.Value));
                     return;
@@ -1057,7 +1058,7 @@ namespace GalneVex
             // Do not POST setting if:
             // 1) the getOnly property is set on the config item
             // 2) the setting is already set on the device
-            if (!setting.AlwaysSet && GetSettingValue(device, setting).Equals(setting.Value))
+            if (!setting.AlwaysSet && string.Equals(GetSettingValue(device, setting), setting.Value))
             {
                 Log.DebugFormat("Web.SetSettingValue ({0}, {1}, {2}) (already set)", device.HostAddress, setting.Id, setting.Value);
                 return;
@@ -1287,13 +1288,13 @@ namespace GalneVex
                 }
 
                 // attempt to find form via one of the fields (should be a hidden field)
-                IHtmlFormElement form = document.GetFormByFieldName(fieldsFound.First());
+                IHtmlFormElement form = document.GetFormByFieldName(fieldsFound.FirstOrDefault());
                 if (form != null)
                 {
                     documentObject = this.Post(device, pageSettings.ToList(), form);
 
                     // allow the device to rest after this set
-                    System.Threading.Thread.Sleep(maxLocalDelay);
+                    System.Threading.Thread.Sleep(Manager.GetMilliseconds(maxLocalDelay));
                 }
             }
 

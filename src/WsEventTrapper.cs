@@ -85,9 +85,13 @@ namespace GalneVex
                 if (EventMessageQueue.Count > 0)
                 {
                     Log.DebugFormat("WsEventSink: GetEventInfo - Dequeue EventInfo, queue size before dequeue: {0}", EventMessageQueue.Count);
-                    // Only one item is taken per wake-up. The auto-reset trigger then stays clear,
-                    // so other queued items wait for the next enqueue.
+                    // One item is taken per wake-up, and the trigger is set again while others
+                    // wait, so each is taken on the next wake-up.
                     eventInfo = EventMessageQueue.Dequeue();
+                    if (EventMessageQueue.Count > 0)
+                    {
+                        EnqueueTrigger.Set();
+                    }
                 }
                 else
                 {

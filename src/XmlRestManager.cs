@@ -174,16 +174,14 @@ namespace GalneVex
                     //Accepting response at given port
                     for (int k = 0; k < 5; k++)
                     {
-                        // The whole 50000-byte buffer is decoded, not just the bytes received, so
-                        // unused bytes become NUL characters in the string. The sanitize step
-                        // before parsing has to cope with them.
+                        // Only the bytes received are decoded, so an empty datagram ends the loop.
                         byte[] response = new byte[50000];
                         EndPoint remoteEndPoint1 = new IPEndPoint(IPAddress.Any, 0);
                         udpSocket.ReceiveTimeout = 10;
-                        udpSocket.ReceiveFrom(response, ref remoteEndPoint1);
+                        int received = udpSocket.ReceiveFrom(response, ref remoteEndPoint1);
 
                         //Getting the probe matched response
-                        string responseString = Encoding.UTF8.GetString(response);
+                        string responseString = Encoding.UTF8.GetString(response, 0, received);
                         if (string.IsNullOrEmpty(responseString))
                         {
                             break;

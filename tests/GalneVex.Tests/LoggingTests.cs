@@ -22,7 +22,10 @@ namespace GalneVex.Tests
 
         private static void WriteLogLine()
         {
-            EapLog.InitializeLogging(AppDomain.CurrentDomain.BaseDirectory, (string)AppDomain.CurrentDomain.GetData("logDirectory"));
+            string logDirectory = (string)AppDomain.CurrentDomain.GetData("logDirectory");
+            // A setup that fails, here for want of the config file, does not keep a later one from running.
+            Assert.Throws<FileNotFoundException>(() => EapLog.InitializeLogging(logDirectory, logDirectory));
+            EapLog.InitializeLogging(AppDomain.CurrentDomain.BaseDirectory, logDirectory);
             EapLog.GalneVexLog.Info("logged through GalneVexLog");
         }
     }

@@ -48,8 +48,6 @@ namespace FutureSmartEws.Client
             this.ipAddress = ip;
             this.Username = userName;
             this.Password = password;
-
-            ServicePointManager.ServerCertificateValidationCallback = (a, b, c, d) => { return true; };
         }
 
         public bool TrySignIn(out CookieContainer cookies, out Exception exception)
@@ -80,7 +78,8 @@ namespace FutureSmartEws.Client
                 return TryLdapSignin(cookies, csrftoken, out exception);
             }
 
-            throw new Exception("Cannot find a valid sign-in option for username ");
+            exception = new Exception("Cannot find a valid sign-in option for username ");
+            return false;
         }
 
         private AllowableSignInOptions TryCheckSignInOptions(CookieContainer cookies, out string csrftoken, out Exception exception)
@@ -301,6 +300,8 @@ namespace FutureSmartEws.Client
             var ret = (HttpWebRequest)System.Net.WebRequest.Create(new Uri(new Uri($"https://{ipAddress}/"), aPathAndQuery));
             ret.PreAuthenticate = false;
             ret.Timeout = 60000;
+            // The device's own certificate is accepted for this client's requests only.
+            ret.ServerCertificateValidationCallback = (a, b, c, d) => { return true; };
             return ret;
         }
     }

@@ -60,8 +60,8 @@ namespace GalneVex.Html.HtmlAgilityPackAdaptor
         {
             get
             {
-                // SingleOrDefault throws when the page has more than one title element.
-                return htmlDocument?.DocumentNode?.Descendants("title")?.SingleOrDefault()?.InnerText;
+                // The first title element is the page's; an embedded SVG may hold more.
+                return htmlDocument?.DocumentNode?.Descendants("title")?.FirstOrDefault()?.InnerText;
             }
         }
 

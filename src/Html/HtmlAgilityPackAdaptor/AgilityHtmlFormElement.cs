@@ -27,9 +27,9 @@ namespace GalneVex.Html.HtmlAgilityPackAdaptor
         {
             get
             {
-                // Throws when the form has no lowercase action attribute. Only &amp; is decoded,
+                // Null when the form has no lowercase action attribute. Only &amp; is decoded,
                 // not other entities.
-                return htmlFormElement?.Attributes.First(attribute => attribute.Name.Equals("action")).Value.Replace("&amp;", "&");
+                return htmlFormElement?.Attributes.FirstOrDefault(attribute => attribute.Name.Equals("action"))?.Value.Replace("&amp;", "&");
             }
         }
 
@@ -64,8 +64,8 @@ namespace GalneVex.Html.HtmlAgilityPackAdaptor
         /// <returns></returns>
         public object Item(string fieldName)
         {
-            // A match returns the form node itself, not the matching field. A name or id is
-            // compared exactly, with case counted.
+            // A match returns the matching field's node. A name or id is compared exactly, with
+            // case counted.
             foreach (var descendant in htmlFormElement.Descendants())
             {
                 foreach (var attribute in descendant.Attributes)
@@ -75,7 +75,7 @@ namespace GalneVex.Html.HtmlAgilityPackAdaptor
                     {
                         if (attribute.Value.Equals(fieldName))
                         {
-                            return htmlFormElement;
+                            return descendant;
                         }
                     }
                 }
@@ -95,7 +95,6 @@ namespace GalneVex.Html.HtmlAgilityPackAdaptor
             unchecked
             {
                 // Uses the same Action and Id as Equals, so forms that are equal hash the same.
-                // Reading Action here throws when the form has no action.
                 return ((11*397) ^ (Action != null ? Action.GetHashCode() : 0))*397 ^
                        (htmlFormElement?.Id != null ? htmlFormElement.Id.GetHashCode() : 0);
             }

@@ -27,9 +27,7 @@ namespace GalneVex.Html.HtmlAgilityPackAdaptor
         {
             get
             {
-                // This returns the tag name, which is always select, not the element's name
-                // attribute.
-                return htmlSelectElement?.Name;
+                return htmlSelectElement?.GetAttributeValue("name", null);
             }
         }
 

@@ -32,7 +32,8 @@ namespace FutureSmartEws.Settings.SignIn
             if (this.Local == false)
                 return false;
 
-            return (username.ToLower() == "admin");
+            // Only the administrator account is supported, and only when the device offers it.
+            return (username.ToLower() == "admin") && this.LocalAccounts.Contains("AdminItem");
         }
 
         internal bool WindowsUsernameAcceptable(string username)
