@@ -6,7 +6,6 @@ namespace GalneVex
     using System.Net;
     using System.Net.Security;
     using System.Net.Sockets;
-    using System.Security.Authentication;
     using System.Threading;
 
     /// <summary>
@@ -52,9 +51,10 @@ namespace GalneVex
                 // as an event.
                 eventInfo.List.Add(ContentKey, ParseHttpHeader(sslStream));
             }
-            catch (Exception e) when (e is IOException || e is AuthenticationException)
+            catch (Exception e)
             {
-                // A failed handshake or a peer gone early gives no content.
+                // A connection that fails, in the handshake or while the request is read, gives
+                // no content.
                 Log.DebugFormat("Failed to read an event: {0}", e.Message);
                 eventInfo.List[ContentKey] = null;
             }

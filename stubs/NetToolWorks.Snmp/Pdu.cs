@@ -86,6 +86,15 @@ namespace NetToolWorks.Snmp
 
     public class TrapV2Pdu : CommonPduBase { public override PduType Type => PduType.TrapV2; }
 
-    /// <summary>The SNMPv1 Trap-PDU, which has its own layout; only received.</summary>
-    public class TrapV1Pdu : CommonPduBase { public override PduType Type => PduType.Trap; }
+    /// <summary>The SNMPv1 Trap-PDU, which has its own layout.</summary>
+    public class TrapV1Pdu : CommonPduBase
+    {
+        public override PduType Type => PduType.Trap;
+
+        /// <summary>An enterpriseSpecific trap of enterprise 0.0 from agent 0.0.0.0 at time 0, with the varbinds.</summary>
+        internal override byte[] Encode()
+        {
+            return Ber.Sequence((byte)Type, Ber.Oid("0.0"), Ber.Tlv(0x40, new byte[4]), Ber.Integer(6), Ber.Integer(0), Ber.Unsigned(0, 0x43), Variables.Encode());
+        }
+    }
 }

@@ -21,6 +21,12 @@ namespace PrinterStandIn
             Send(port, new SnmpVersion2C { Community = Settings.ReadCommunity, PDU = Notification(new TrapV2Pdu(), text) }.Encode(), 0);
         }
 
+        /// <summary>Sends an SNMPv1 Trap-PDU.</summary>
+        public void SendV1Trap(int port, string text)
+        {
+            Send(port, new SnmpVersion1 { Community = Settings.ReadCommunity, PDU = Notification(new TrapV1Pdu(), text) }.Encode(), 0);
+        }
+
         /// <summary>Sends an InformRequest in a v2c message; true when the response comes back in time.</summary>
         public bool SendInform(int port, string text, int timeout)
         {

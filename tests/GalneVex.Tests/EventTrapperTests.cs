@@ -1,8 +1,13 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
 using System.Xml.Linq;
 using PrinterStandIn;
 using Xunit;
@@ -65,12 +70,31 @@ namespace GalneVex.Tests
             Assert.True(NothingArrives());
         }
 
-        [Fact]
-        public void TlsEventReachesTheCallbackOfTheLatestPort()
+        private static void ImportTlsCertificate()
         {
             // Mono's current-user store "MY" keeps the private key only when it is imported with the certificate.
             X509Certificate2 certificate = Certificates.Create("SPIJetDirectCert");
             Mono.Security.X509.X509StoreManager.CurrentUser.Open("MY", true).Import(new Mono.Security.X509.X509Certificate(certificate.RawData) { RSA = (RSA)certificate.PrivateKey });
+        }
+
+        /// <summary>Connects over TLS, writes the text and closes the connection without reading.</summary>
+        private static void SendOverTls(int port, string text)
+        {
+            using (var client = new TcpClient(new IPEndPoint(StandIn.Device.Settings.Address, 0)))
+            {
+                client.Connect(StandIn.Device.Settings.Address, port);
+                var tls = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => true);
+                tls.AuthenticateAsClient(StandIn.Device.Settings.Address.ToString());
+                byte[] bytes = Encoding.ASCII.GetBytes(text);
+                tls.Write(bytes, 0, bytes.Length);
+                tls.Close();
+            }
+        }
+
+        [Fact]
+        public void TlsEventReachesTheCallbackOfTheLatestPort()
+        {
+            ImportTlsCertificate();
             int first = StandIn.FreePort(), second = StandIn.FreePort();
             SslEventTrapper.Instance.Register(Other, received.Add, first);
             Assert.StartsWith("HTTP/1.1 200 OK", StandIn.Device.SendHttpsEvent(first, "from elsewhere"));
@@ -80,6 +104,57 @@ namespace GalneVex.Tests
             Assert.Equal("Paper jam", (string)Next().List[EventTrapper.ContentKey]);
             SslEventTrapper.Instance.Unregister();
             Assert.Throws<System.Net.Sockets.SocketException>(() => StandIn.Device.SendHttpsEvent(second, "after unregister"));
+        }
+
+        [Fact]
+        public void TlsConnectionsCutShortOrMalformedDoNotStopTheEvents()
+        {
+            ImportTlsCertificate();
+            int port = StandIn.FreePort();
+            SslEventTrapper.Instance.Register(StandIn.Device.Settings.Address, received.Add, port);
+            using (var noHandshake = new TcpClient(new IPEndPoint(StandIn.Device.Settings.Address, 0)))
+            {
+                noHandshake.Connect(StandIn.Device.Settings.Address, port);
+            }
+            SendOverTls(port, string.Empty);
+            SendOverTls(port, "BAD\r\n");
+            SendOverTls(port, "POST /events HTTP/1.1\r\nHost: printer\r\n");
+            SendOverTls(port, "POST /events HTTP/1.1\r\nHost: printer\r\n\r\nfirst\r\nsecond\r\n");
+            Assert.StartsWith("HTTP/1.1 200 OK", StandIn.Device.SendHttpsEvent(port, "Paper jam"));
+            // The body cut short may still come through; no event comes without content.
+            EventInfo info;
+            while ((string)(info = Next()).List[EventTrapper.ContentKey] != "Paper jam")
+            {
+                Assert.Equal("firstsecond", info.List[EventTrapper.ContentKey]);
+            }
+            SslEventTrapper.Instance.Unregister();
+        }
+
+        [Fact]
+        public void EventsStillArriveAfterACallbackFails()
+        {
+            int port = StandIn.FreePort();
+            TcpEventTrapper.Instance.Register(StandIn.Device.Settings.Address, info => { received.Add(info); throw new InvalidOperationException("callback fails"); }, port);
+            StandIn.Device.SendTcpEvent(port, "Paper jam");
+            StandIn.Device.SendTcpEvent(port, "Toner low");
+            Assert.Equal("Paper jam", (string)Next().List[EventTrapper.ContentKey]);
+            Assert.Equal("Toner low", (string)Next().List[EventTrapper.ContentKey]);
+            TcpEventTrapper.Instance.Unregister();
+        }
+
+        [Fact]
+        public void SoapEventsQueuedWhileACallbackRunsAllArrive()
+        {
+            string uri = $"http://127.0.0.1:{StandIn.FreePort()}/queued";
+            var callbackRuns = new ManualResetEventSlim();
+            WsEventTrapper.Instance.Register(StandIn.Device.Settings.Address, info => { callbackRuns.Wait(10000); received.Add(info); }, uri);
+            for (int code = 1; code <= 3; code++)
+            {
+                Assert.Contains("WsEventSink: Message processed", StandIn.Device.SendSoapEvent(uri, $"<Alert><Code>{code}</Code></Alert>"));
+            }
+            callbackRuns.Set();
+            Assert.Equal(new[] { "1", "2", "3" }, new[] { Next(), Next(), Next() }.Select(info => ((XElement)info.List[EventTrapper.ContentKey]).Value));
+            WsEventTrapper.Instance.Unregister();
         }
 
         [Fact]

@@ -20,6 +20,14 @@ namespace GalneVex.Tests
             Assert.Contains("logged through GalneVexLog", File.ReadAllText(file));
         }
 
+        [Fact]
+        public void PasswordsStayMaskedWhenTheTextIsNotAsExpected()
+        {
+            var setting = new WebSetting("/settings.html", "fldPassword_PJL") { ObfuscatePasswords = true };
+            Assert.DoesNotContain("secret", (string)setting.ObfuscateFormData("fldPassword_PJL=&fldVerify_PJL=&authPassphrase=secret&privacyPassphraseAlgorithm=DES"));
+            Assert.DoesNotContain("secret", (string)setting.ObfuscateTicketValue("<dd:Password></dd:Password><dd:PJLPassword>secret</dd:PJLPassword>"));
+        }
+
         private static void WriteLogLine()
         {
             string logDirectory = (string)AppDomain.CurrentDomain.GetData("logDirectory");

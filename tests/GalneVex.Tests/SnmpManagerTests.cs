@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace GalneVex.Tests
@@ -56,6 +58,12 @@ namespace GalneVex.Tests
             setting.GetOperation = SnmpGetOperationType.SnmpGetNext;
             var result = new SnmpManager().GetSetting(StandIn.Address, setting);
             Assert.Equal("1.3.6.1.2.1.1.6.0", result.Oid);
+
+            // In a batch with no walk, a GetNext is sent as one and its row is kept.
+            var column = Setting("1.3.6.1.2.1.43.8.2.1.18");
+            column.GetOperation = SnmpGetOperationType.SnmpGetNext;
+            var rows = new SnmpManager().GetSettingValue(StandIn.Address, new List<SnmpSetting> { column, Setting("1.3.6.1.2.1.1.5.0") });
+            Assert.Equal("Tray 1", rows.Single(r => r.Oid == column.Oid + ".1.1").Value);
         }
 
         [Fact]
@@ -81,6 +89,22 @@ namespace GalneVex.Tests
             manager.SetSettingValue(StandIn.Address, Setting(oid, type: type, value: value));
             manager.WriteBackCache(StandIn.Address);
             Assert.Equal(value, new SnmpManager().GetSettingValue(StandIn.Address, Setting(oid, type: type)));
+        }
+
+        [Fact]
+        public void RealNumbersAndHexStringsAreParsedTheSameInEveryCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                WritesAndVerifiesASetting("1.3.6.1.4.1.99999.2.3.0", SnmpOidType.RealNumberString, "0.75");
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Throws<SnmpSettingException>(() => "0G".ToHexByteArray());
         }
 
         [Fact]

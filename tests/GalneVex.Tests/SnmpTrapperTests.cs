@@ -45,6 +45,9 @@ namespace GalneVex.Tests
             Assert.True(StandIn.Device.SendInform(port, "Toner low", 5000));
             Assert.Equal("Toner low", (string)Next().List[Device.AlertOid]);
 
+            StandIn.Device.SendV1Trap(port, "Cover open");
+            Assert.Equal("Cover open", (string)Next().List[Device.AlertOid]);
+
             SnmpTrapper.Instance.Unregister();
             StandIn.Device.SendTrap(port, "After unregister");
             Assert.True(NothingArrives());
@@ -70,6 +73,8 @@ namespace GalneVex.Tests
                 SnmpV3PrivacyProtocol = SnmpV3PrivacyProtocolType.AES
             };
             SnmpTrapper.Instance.Register(IPAddress.Loopback, credentials, received.Add);
+            // Another device's user does not take the place of this one's.
+            SnmpTrapper.Instance.Register(IPAddress.Parse("127.0.0.9"), new NetLibDeviceCredentials { SnmpV3Username = "md5des", SnmpV3AuthenticationPassword = "md5authpass", SnmpV3PrivacyPassword = "despriv123" }, received.Add);
             StandIn.Device.SendTrap(port, "Door open", new SnmpUser("shaaes", "shaauthpass", "aespriv123", SnmpAuthenticationAlgorithm.SHA, SnmpPrivacyAlgorithm.Aes));
             Assert.Equal("Door open", (string)Next().List[Device.AlertOid]);
 

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using PrinterStandIn;
 using Xunit;
 using static GalneVex.NetLibDeviceCredentials;
 
@@ -60,6 +62,21 @@ namespace GalneVex.Tests
             Assert.Throws<SnmpReadAuthenticationException>(() => manager.GetSettingValue(Usb(), Setting(SnmpVersionType.SnmpVersion1, "1.3.6.1.2.1.1.1.0", community: "wrong")));
             var missing = Assert.Throws<SnmpSettingException>(() => manager.GetSettingValue(Usb(), Setting(SnmpVersionType.SnmpVersion1, "1.3.6.1.2.1.1.99.0")));
             Assert.Equal("NoSuchName error at index 1", missing.Message);
+
+            // A proxy that answers 400 fails the read, in every version and in v3's engine discovery.
+            int port = StandIn.FreePort();
+            var proxy = new HttpServer(new IPEndPoint(IPAddress.Loopback, port), null, request => HttpResponse.Text("Bad request", "text/plain", 400));
+            proxy.Start();
+            try
+            {
+                var address = new DeviceAddress { HostAddress = $"localhost:{port}/usb/{StandIn.Device.Settings.UsbDeviceId}" };
+                Assert.Throws<EapNetworkException>(() => manager.GetSettingValue(address, Setting(SnmpVersionType.SnmpVersion2C, "1.3.6.1.2.1.1.1.0")));
+                Assert.Throws<EapNetworkException>(() => manager.GetSettingValue(address, Setting(SnmpVersionType.SnmpVersion3, "1.3.6.1.2.1.1.1.0")));
+            }
+            finally
+            {
+                proxy.Stop();
+            }
         }
     }
 }

@@ -46,6 +46,7 @@ namespace GalneVex.Tests
             var manager = new WebManager();
             Assert.Equal("admin", manager.GetSettingValue(StandIn.Address, new WebSetting("/secure/admin.html", "p") { DeviceCredentials = Admin(), IsTagFormField = false, Port = StandIn.Device.Settings.HttpsPort }));
             Assert.Contains("print,42", manager.GetSettingValue(StandIn.Address, Page("/usage.csv", "pages")));
+            Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
         }
 
         [Fact]
@@ -73,7 +74,7 @@ namespace GalneVex.Tests
         public void ValueTheDeviceChangesOrRefusesFailsTheWrite()
         {
             var manager = new WebManager();
-            Assert.Throws<WebSettingIllegalOptionValueException>(() => manager.SetSettingValue(StandIn.Address, Http(new WebSetting("/settings.html", "speed", "10"))));
+            Assert.Contains("field speed", Assert.Throws<WebSettingIllegalOptionValueException>(() => manager.SetSettingValue(StandIn.Address, Http(new WebSetting("/settings.html", "speed", "10")))).Message);
             manager.SetSettingValue(StandIn.Address, Http(new WebSetting("/settings.html", "hostname", "a-name-longer-than-fifteen")));
             Assert.Throws<WebSettingVerifyException>(() => manager.WriteBackCache(StandIn.Address));
         }
@@ -92,6 +93,14 @@ namespace GalneVex.Tests
             manager.SetSettingValue(StandIn.Address, write);
             manager.WriteBackCache(StandIn.Address);
             Assert.Equal("changed", new WebManager().GetSettingValue(StandIn.Address, read));
+
+            // A group whose fields are all missing and ignored is skipped.
+            write.Add(Http(new WebSetting("/chain/step3.html", "missing", "x") { IgnoreMissingFields = true }));
+            manager.SetSettingValue(StandIn.Address, write);
+            manager.WriteBackCache(StandIn.Address);
+
+            // A target field with no value attribute does not stop the set.
+            new WebManager().SetSettingValue(StandIn.Address, Http(new WebSettingChain("/upload.html", "certificate") { Value = "x" }));
         }
 
         [Fact]
@@ -112,14 +121,26 @@ namespace GalneVex.Tests
             manager.WriteBackCache(StandIn.Address);
             Assert.Equal("ca.pem", StandIn.Device.Uploads["bundle"].Key);
             Assert.Equal(upload.Content, Encoding.UTF8.GetString(StandIn.Device.Uploads["bundle"].Value));
+
+            // A file field with no setting goes out empty.
+            manager.SetSettingValue(StandIn.Address, Http(new WebSetting("/upload.html", "kind", "ca") { IsMultiPart = true, Verify = false }));
+            manager.WriteBackCache(StandIn.Address);
+            Assert.Equal("ca", Encoding.UTF8.GetString(StandIn.Device.Uploads["kind"].Value));
+            Assert.Empty(StandIn.Device.Uploads["certificate"].Value);
         }
 
         [Fact]
         public void FutureSmartSignInNeedsTheAdminPassword()
         {
+            var processWide = ServicePointManager.ServerCertificateValidationCallback;
             Assert.True(new FutureSmartEwsClient(StandIn.Address.HostAddress, "admin", StandIn.Device.Settings.AdminPassword).TrySignIn(out CookieContainer cookies, out Exception error), error?.ToString());
             Assert.NotNull(cookies.GetCookies(new Uri($"https://{StandIn.Address.HostAddress}/"))["sessionId"]);
             Assert.False(new FutureSmartEwsClient(StandIn.Address.HostAddress, "admin", "wrong").TrySignIn(out cookies, out error));
+            Assert.Same(processWide, ServicePointManager.ServerCertificateValidationCallback);
+
+            // A name that no offered sign-in method takes is a failure with its reason.
+            Assert.False(new FutureSmartEwsClient(StandIn.Address.HostAddress, "guest", "x").TrySignIn(out cookies, out error));
+            Assert.NotNull(error);
         }
     }
 }
