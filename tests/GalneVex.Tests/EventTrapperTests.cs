@@ -80,7 +80,7 @@ namespace GalneVex.Tests
         /// <summary>Connects over TLS, writes the text and closes the connection without reading.</summary>
         private static void SendOverTls(int port, string text)
         {
-            using (var client = new TcpClient(new IPEndPoint(StandIn.Device.Settings.Address, 0)))
+            using (var client = new TcpClient(new IPEndPoint(StandIn.Device.Settings.Address, 0)) { ReceiveTimeout = 10000 })
             {
                 client.Connect(StandIn.Device.Settings.Address, port);
                 var tls = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => true);
