@@ -87,6 +87,13 @@ namespace GalneVex.Tests
             var manager = new WebManager();
             Assert.Equal("initial", manager.GetSettingValue(StandIn.Address, read));
 
+            // A step's delay is in seconds.
+            var slow = Http(new WebSettingChain("/chain/start.html", "secret"));
+            slow.Add(Http(new WebSetting("/chain/start.html", "pin", "1234") { GetDelay = 1 }));
+            var elapsed = System.Diagnostics.Stopwatch.StartNew();
+            new WebManager().GetSettingValue(StandIn.Address, slow);
+            Assert.InRange(elapsed.ElapsedMilliseconds, 1000, 60000);
+
             var write = Http(new WebSettingChain("/chain/start.html", "secret") { Value = "changed", AlwaysSet = true });
             write.Add(Http(new WebSetting("/chain/start.html", "pin", "1234")));
             write.Add(Http(new WebSetting("/chain/step2.html", "secret", "changed")));
