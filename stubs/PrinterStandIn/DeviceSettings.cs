@@ -22,6 +22,7 @@ namespace PrinterStandIn
         public string UsbDeviceId = "ABCDEF0123456789";
         public string AdminUser = "admin";
         public string AdminPassword = "secret";
+        public string SignInAccount = "AdminItem";
         public string DsmpServerIpAddress = "0.0.0.0";
 
         public List<SnmpUser> Users = new List<SnmpUser>

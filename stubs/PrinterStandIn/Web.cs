@@ -91,7 +91,7 @@ namespace PrinterStandIn
                 var posted = Posted(request);
                 bool tokenValid;
                 lock (signInTokens) tokenValid = signInTokens.Remove(posted["CSRFToken"] ?? string.Empty);
-                if (tokenValid && posted["PinDropDown"] == "AdminItem" && posted["PasswordTextBox"] == Settings.AdminPassword)
+                if (tokenValid && posted["PinDropDown"] == Settings.SignInAccount && posted["PasswordTextBox"] == Settings.AdminPassword)
                 {
                     return Redirect("/ixvevo/device/DeviceStatus/Index", "sessionId=" + Guid.NewGuid().ToString("N") + "; Path=/");
                 }
@@ -100,7 +100,7 @@ namespace PrinterStandIn
             lock (signInTokens) signInTokens.Add(token);
             return Page("Sign In", $"<form id=\"signInForm\" action=\"{SignInPath}\" method=\"post\"><input type=\"hidden\" id=\"CSRFToken\" name=\"CSRFToken\" value=\"{token}\"/>"
                 + "<select id=\"agentIdSelect\" name=\"agentIdSelect\"><option value=\"hp_EmbeddedPin_v1\">Administrator access code</option></select>"
-                + "<select id=\"PinDropDown\" name=\"PinDropDown\"><option value=\"AdminItem\">Administrator</option></select>"
+                + $"<select id=\"PinDropDown\" name=\"PinDropDown\"><option value=\"{Settings.SignInAccount}\">Administrator</option></select>"
                 + "<input type=\"password\" id=\"PasswordTextBox\" name=\"PasswordTextBox\"/><input type=\"submit\" name=\"signInOk\" value=\"Sign In\"/></form>");
         }
 

@@ -148,6 +148,15 @@ namespace GalneVex.Tests
             // A name that no offered sign-in method takes is a failure with its reason.
             Assert.False(new FutureSmartEwsClient(StandIn.Address.HostAddress, "guest", "x").TrySignIn(out cookies, out error));
             Assert.NotNull(error);
+            StandIn.Device.Settings.SignInAccount = "UserItem";
+            try
+            {
+                Assert.False(new FutureSmartEwsClient(StandIn.Address.HostAddress, "admin", StandIn.Device.Settings.AdminPassword).TrySignIn(out cookies, out error));
+            }
+            finally
+            {
+                StandIn.Device.Settings.SignInAccount = "AdminItem";
+            }
         }
     }
 }
