@@ -75,10 +75,6 @@ namespace GalneVex
                         getRequest.Encode(),
                         timeout
                     );
-                    if (snmpErrorResult == null)
-                    {
-                        return null;
-                    }
                     getRequest.Decode(snmpErrorResult);
 
                     engineInfoCache.Add(device.HostAddress, new EapSnmpEngineInfo(getRequest.Header.AuthoritiveEngineInformation));
@@ -95,10 +91,6 @@ namespace GalneVex
             var request = new SnmpVersion3();
 
             request.Header.AuthoritiveEngineInformation = GetAuthoritativeEngineInformation(device, timeout);
-            if (request.Header.AuthoritiveEngineInformation == null)
-            {
-                return response;
-            }
 
             // The context engine ID must equal the authoritative engine ID, or the agent rejects
             // the request.
