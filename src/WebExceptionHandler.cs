@@ -5,7 +5,7 @@ namespace GalneVex
 
     /// <summary>
     /// Translates web exceptions into network exceptions for
-    /// <see cref="XmlRestNetworkManager"/>
+    /// <see cref="XmlRestManager"/>
     /// </summary>
     internal static class WebExceptionHandler
     {
