@@ -39,7 +39,7 @@ namespace GalneVex
         {
             // Ignore the expect100Continue issue. See http://msdn.microsoft.com/en-us/library/system.net.httpwebrequest.expect100continue.aspx for more info
             ServicePointManager.Expect100Continue = false;
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
         }
 
         private void InitializeTlsValidationDelegate()
@@ -64,9 +64,8 @@ namespace GalneVex
                     // Ignore the expect100Continue issue. See http://msdn.microsoft.com/en-us/library/system.net.httpwebrequest.expect100continue.aspx for more info
                     ServicePointManager.Expect100Continue = false;
                     ServicePointManager.SecurityProtocol =
-                        (SecurityProtocolType)
-                        (SecurityProtocolType.Tls | SecurityProtocolType.Tls11 |
-                         SecurityProtocolType.Tls12);
+                        SecurityProtocolType.Tls | SecurityProtocolType.Tls11 |
+                        SecurityProtocolType.Tls12;
                 }
 
                 ServicePointManager.ServerCertificateValidationCallback =

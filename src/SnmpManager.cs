@@ -336,7 +336,7 @@ namespace GalneVex
                     case SnmpOidType.HPProprietaryOctetString:
                         // PJLs must be specially marked because there is no other way to tell them apart from regular octet strings.
                         // All PJLs must start with this byte sequence: <0x1b>%-12345X@PJL
-                        List<byte> byteList = new List<byte> { byte.Parse("1", CultureInfo.CurrentCulture), byte.Parse("21", CultureInfo.CurrentCulture) };
+                        List<byte> byteList = new List<byte> { 1, 21 };
                         // ASCII encoding turns any non-ASCII character in the value into '?'.
                         byteList.AddRange(System.Text.Encoding.ASCII.GetBytes(setting.Value));
                         variable = new SnmpOctetStringVariable(setting.Oid, byteList.ToArray());

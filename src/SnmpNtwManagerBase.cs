@@ -127,7 +127,7 @@ namespace GalneVex
         /// </summary>
         public void Dispose()
         {
-            ((IDisposable)Manager).Dispose();
+            Manager.Dispose();
         }
     }
 }

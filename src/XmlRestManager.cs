@@ -12,7 +12,6 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using EapXmlRepository;
 using log4net;
-using Convert = System.Convert;
 
 namespace GalneVex
 {
@@ -159,8 +158,7 @@ namespace GalneVex
 
             try
             {
-                IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Parse(device.HostAddress),
-                    Convert.ToInt32(setting.Port));
+                IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Parse(device.HostAddress), setting.Port);
 
                 //Create Udp socket 
                 using (var udpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
@@ -278,7 +276,7 @@ namespace GalneVex
 
                 if (result != null)
                 {
-                    document = XDocument.Parse(result.ToString());
+                    document = XDocument.Parse(result);
                 }
                 Log.Debug("XmlRest.Get response (" + setting.UriPath + "," + (document != null ? document.ToString() : "NULL_DOCUMENT") + ")");
             }
@@ -316,7 +314,7 @@ namespace GalneVex
         /// <param name="result">The result.</param>
         private void AssertSoapFault(string result)
         {
-            if (!String.IsNullOrEmpty((result)))
+            if (!String.IsNullOrEmpty(result))
             {
                 try
                 {
@@ -491,7 +489,7 @@ namespace GalneVex
             // A default namespace declaration ("xmlns=...") is registered with its URI as the
             // prefix, because XPath has no unprefixed default. Prefixed declarations keep their
             // own prefix.
-            var namespaces = document.Descendants().Attributes().Cast<XAttribute>()
+            var namespaces = document.Descendants().Attributes()
                         .Where(a => a.IsNamespaceDeclaration)
                         .Select(a => new KeyValuePair<string, string>(
                             a.Name.Namespace == XNamespace.None ? a.Value : a.Name.LocalName, a.Value));

@@ -32,7 +32,7 @@ namespace FutureSmartEws.Client
             string ret = null;
             if (nodes.Count() > 0)
             {
-                ret = nodes.First().Attributes["value"].Value.ToString();
+                ret = nodes.First().Attributes["value"].Value;
             }
             return ret;
         }
