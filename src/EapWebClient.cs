@@ -129,24 +129,24 @@ namespace GalneVex
                                          }
                                  };
             chain.Build(new X509Certificate2(certificate));
-            var chainStatusIsOk = false;
+            var chainHasErrors = false;
 
             foreach (var x509ChainStatus in chain.ChainStatus)
             {
                 if (x509ChainStatus.Status != X509ChainStatusFlags.NoError)
                 {
                     Log.DebugFormat("EapWebClient: Certificate validation chain error: {0}", x509ChainStatus.StatusInformation);
-                    chainStatusIsOk = true;
+                    chainHasErrors = true;
                 }
             }
 
-            if (!chainStatusIsOk && errors == SslPolicyErrors.None)
+            if (!chainHasErrors && errors == SslPolicyErrors.None)
             {
                 Log.DebugFormat("EapWebClient: Certificate validation succeeded for address {0}.", requestedHost);
                 return true;
             }
 
-            if (chainStatusIsOk)
+            if (chainHasErrors)
             {
                 Log.DebugFormat("EapWebClient: Certificate validation failed for address {0}.", requestedHost);
                 return false;

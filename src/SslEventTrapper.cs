@@ -47,9 +47,9 @@ namespace GalneVex
                 // A certificate with this subject must be in the current user's store; if none is
                 // found the value is null and the handshake fails.
                 sslStream.AuthenticateAsServer(GetCertificateBySubject("SPIJetDirectCert"));
-                // ParseHttpHeader returns null for a bad request; a null content is not passed on
+                // ParseHttpRequest returns null for a bad request; a null content is not passed on
                 // as an event.
-                eventInfo.List.Add(ContentKey, ParseHttpHeader(sslStream));
+                eventInfo.List.Add(ContentKey, ParseHttpRequest(sslStream));
             }
             catch (Exception e)
             {
@@ -118,7 +118,7 @@ namespace GalneVex
         /// </summary>
         /// <param name="stream">the connection stream</param>
         /// <returns>the request body, or null on a bad request</returns>
-        private string ParseHttpHeader(Stream stream)
+        private string ParseHttpRequest(Stream stream)
         {
             StreamReader reader = new StreamReader(stream);
             StreamWriter writer = new StreamWriter(stream);
