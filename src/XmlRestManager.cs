@@ -174,9 +174,9 @@ namespace GalneVex
                     {
                         // Only the bytes received are decoded, so an empty datagram ends the loop.
                         byte[] response = new byte[50000];
-                        EndPoint remoteEndPoint1 = new IPEndPoint(IPAddress.Any, 0);
+                        EndPoint senderEndPoint = new IPEndPoint(IPAddress.Any, 0);
                         udpSocket.ReceiveTimeout = 10;
-                        int received = udpSocket.ReceiveFrom(response, ref remoteEndPoint1);
+                        int received = udpSocket.ReceiveFrom(response, ref senderEndPoint);
 
                         //Getting the probe matched response
                         string responseString = Encoding.UTF8.GetString(response, 0, received);
@@ -663,7 +663,7 @@ namespace GalneVex
             Uri uriResult;
             // Only absolute https URLs are fetched. Any other URL returns null without making a
             // request.
-            bool result = Uri.TryCreate(xmlRestUrl, UriKind.Absolute, out uriResult) && uriResult.Scheme == Uri.UriSchemeHttps;
+            bool isHttpsUrl = Uri.TryCreate(xmlRestUrl, UriKind.Absolute, out uriResult) && uriResult.Scheme == Uri.UriSchemeHttps;
             EapWebClient client = null;
             try
             {
@@ -674,7 +674,7 @@ namespace GalneVex
                 client.CacheBasicCredentials(xmlRestUrl, setting.DeviceCredentials.AdminUserName,
                     setting.DeviceCredentials.AdminPassword);
 
-                if (result == true)
+                if (isHttpsUrl)
                 {
                     rawResultString = client.DownloadString(xmlRestUrl, setting.DeviceCredentials.RequireValidTLSCertificate);
                 }
@@ -1255,7 +1255,7 @@ namespace GalneVex
                         if (this.TryParseXDocument(result.Result, out resultDocument))
                         {
                             Log.DebugFormat("XmlRest.WriteBackCache: Extracting value from raw result using xpath {0}.", setSetting.SetResponseXPath);
-                            string extractedValueString = GetXmlNodeValue(XDocument.Parse(result.Result), setSetting.SetResponseXPath);
+                            string extractedValueString = GetXmlNodeValue(resultDocument, setSetting.SetResponseXPath);
                             // The response text is replaced by the value found at the XPath, so
                             // callers see the extracted value rather than the full reply.
                             result.UpdateResult(extractedValueString);
