@@ -677,9 +677,7 @@ Content-Disposition: form-data; name=""xml_request""
       clientCache.Clear(forDevice);
       deviceCache.Clear(forDevice);
 
-      var cachedDSMPSettings = forDSMPSetting;
-
-      var dsmpSettings = cachedDSMPSettings.Values.ToList();
+      var dsmpSettings = forDSMPSetting.Values.ToList();
 
       var dsmpSettingsCollection = dsmpSettings.ConvertAll(x => (Setting)x);
 

@@ -411,9 +411,7 @@ namespace GalneVex
         public List<string> GetValues(DeviceAddress address, List<SnmpSetting> settings)
         {            
             List<string> snmpResults = new List<string>();
-            SnmpVariableCollection collection = new SnmpVariableCollection();            
-            
-            collection = this.Get(address, settings);            
+            SnmpVariableCollection collection = this.Get(address, settings);            
             
             foreach (SnmpVariable variable in collection)
             {                
@@ -473,7 +471,7 @@ namespace GalneVex
                                         && a.Oid != "NoIdentifier");
                             var workingResult = manager.Get(
                                 device, 
-                                snmpSetting.Select(setting1 => setting1.Oid).ToArray(),
+                                snmpSetting.Select(setting => setting.Oid).ToArray(),
                                 snmpSetting.First().Timeout.TimeoutMillis);
                             foreach (SnmpVariable item in workingResult)
                             {
@@ -754,10 +752,8 @@ namespace GalneVex
                     results.Add(clientSetting);
                 }
 
-                SnmpVariableCollection variableCollection = null;
-
                 string cacheKey = this.GetDeviceCacheKey(device, setting);
-                variableCollection = this.deviceCache.Find(device.HostAddress, cacheKey);
+                SnmpVariableCollection variableCollection = this.deviceCache.Find(device.HostAddress, cacheKey);
                 ////  We have an SNMP Variable for the oids requested, convert them to SNMP Settings for the client.
                 ////  Two things in play her the Device IP and the OID.
                 if (variableCollection != null)

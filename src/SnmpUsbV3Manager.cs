@@ -104,15 +104,15 @@ namespace GalneVex
             request.PDU = pdu;
 
 
-            byte[] response1 = ExecuteSnmpRequest(
+            byte[] snmpResponse = ExecuteSnmpRequest(
                 device,
                 request.Encode(SnmpUser.AuthenticationPassword, SnmpUser.PrivacyPassword),
                 timeout
             );
 
-            if (response1 != null)
+            if (snmpResponse != null)
             {
-                request.Decode(response1, SnmpUser.AuthenticationPassword, SnmpUser.PrivacyPassword);
+                request.Decode(snmpResponse, SnmpUser.AuthenticationPassword, SnmpUser.PrivacyPassword);
                 ValidatePdu(request.PDU);
 
                 // A Report PDU in place of a Response means the agent refused the request, for

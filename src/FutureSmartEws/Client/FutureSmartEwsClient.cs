@@ -157,8 +157,7 @@ namespace FutureSmartEws.Client
                 request.CookieContainer = cookies;
                 request.Method = "POST";
                 request.ContentType = "application/x-www-form-urlencoded";
-                string encodedstring = poststring;
-                byte[] bytestosend = System.Text.Encoding.UTF8.GetBytes(encodedstring);
+                byte[] bytestosend = System.Text.Encoding.UTF8.GetBytes(poststring);
                 request.ContentLength = bytestosend.Length;
 
                 request.GetRequestStream().Write(bytestosend, 0, bytestosend.Length);
