@@ -22,7 +22,7 @@ namespace GalneVex
                 httpWebRequest.PreAuthenticate = true;
                 httpWebRequest.KeepAlive = this.KeepAlive;
                 httpWebRequest.Proxy = this.Proxy;
-                httpWebRequest.Timeout = this.Timeout * 1000; // Convert seconds to milliseconds
+                httpWebRequest.Timeout = Manager.GetMilliseconds(this.Timeout);
                 if (EnableCompression)
                 {
                     httpWebRequest.AutomaticDecompression = DecompressionMethods.GZip;

@@ -65,7 +65,7 @@ namespace GalneVex
 
             // Answers 202 Accepted before any callback runs, so the device is told the message was
             // taken whatever the callback then does.
-            context.Response.StatusCode = 202;
+            context.Response.StatusCode = (int)HttpStatusCode.Accepted;
             context.Response.StatusDescription = Enum.GetName(typeof(HttpStatusCode), HttpStatusCode.Accepted);
             context.Response.OutputStream.Close();
 

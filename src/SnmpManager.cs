@@ -23,7 +23,7 @@ namespace GalneVex
         /// <summary>
         /// The SNMP agent port.
         /// </summary>
-        private const int SnmpAgentPort = 161;
+        internal const int SnmpAgentPort = 161;
 
         /// <summary>
         /// The cache that holds remote device data.

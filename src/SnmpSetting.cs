@@ -68,7 +68,7 @@ namespace GalneVex
 			oidtype = SnmpOidType.Null;
 			version = SnmpVersionType.SnmpVersion1;
 		    operation = SnmpGetOperationType.SnmpGet;
-            timeout = SnmpTimeout.CreateWithMilliseconds(30000);
+            timeout = SnmpTimeout.CreateWithMilliseconds(SnmpTimeout.DefaultMillis);
 		}
 
         public SnmpSetting(string oid)

@@ -24,7 +24,7 @@ namespace GalneVex
                 timeoutMillis = value;
             }
         }
-        private Int32 timeoutMillis = 30000;
+        private Int32 timeoutMillis = DefaultMillis;
 
         private SnmpTimeout()
         {

@@ -93,7 +93,7 @@ namespace GalneVex
         /// Sends one encoded SNMP packet to the device's /snmp HTTP endpoint and returns the raw
         /// response bytes.
         /// </summary>
-        protected byte[] ExecuteSnmpRequest(DeviceAddress device, byte[] request, int timeout = 30000, int retries = 2)
+        protected byte[] ExecuteSnmpRequest(DeviceAddress device, byte[] request, int timeout = SnmpTimeout.DefaultMillis, int retries = 2)
         {
             byte[] response = null;
 
@@ -131,7 +131,7 @@ namespace GalneVex
                     EapLog.GalneVexLog.InfoFormat(exceptionMessage);
                     throw new EapNetworkTimeoutException(exceptionMessage);
                 }
-                else if (e.Status == WebExceptionStatus.ConnectFailure || e.Status == WebExceptionStatus.ReceiveFailure || e.Status == WebExceptionStatus.SendFailure || e.Status == WebExceptionStatus.PipelineFailure || e.Status == WebExceptionStatus.RequestCanceled || e.Status == WebExceptionStatus.ConnectionClosed || e.Status == WebExceptionStatus.ConnectionClosed || e.Status == WebExceptionStatus.KeepAliveFailure || e.Status == WebExceptionStatus.Pending || e.Status == WebExceptionStatus.UnknownError)
+                else if (e.Status == WebExceptionStatus.ConnectFailure || e.Status == WebExceptionStatus.ReceiveFailure || e.Status == WebExceptionStatus.SendFailure || e.Status == WebExceptionStatus.PipelineFailure || e.Status == WebExceptionStatus.RequestCanceled || e.Status == WebExceptionStatus.ConnectionClosed || e.Status == WebExceptionStatus.KeepAliveFailure || e.Status == WebExceptionStatus.Pending || e.Status == WebExceptionStatus.UnknownError)
                 {
                     EapLog.GalneVexLog.ErrorFormat(message, e.Status);
                     throw new EapNetworkException(message);

@@ -171,8 +171,8 @@ namespace GalneVex
                 eventInfo.Source = IPAddress.Parse(remoteEndpoint.Address);
                 // Stored as an XElement, while the other trappers store strings under the same
                 // key.
-                eventInfo.List.Add("DeviceEvent", message.GetBody<XElement>());
-                Log.DebugFormat("WsEventSink: Received message from {0}: {1}", eventInfo.Source, eventInfo.List["DeviceEvent"]);
+                eventInfo.List.Add(ContentKey, message.GetBody<XElement>());
+                Log.DebugFormat("WsEventSink: Received message from {0}: {1}", eventInfo.Source, eventInfo.List[ContentKey]);
 
                 lock (WsEventTrapper.Instance.EventMessageQueue)
                 {

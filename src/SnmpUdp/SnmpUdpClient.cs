@@ -61,7 +61,7 @@ namespace GalneVex.SnmpUdp
             {
                 // Connecting fixes the destination, so Send needs no endpoint on each attempt. The
                 // name is resolved again here, apart from the lookup above.
-                client.Connect(host, 161);
+                client.Connect(host, SnmpManager.SnmpAgentPort);
 
                 for (var attempt = 0; attempt < totalAttempts; attempt++)
                 {
