@@ -145,33 +145,33 @@ namespace GalneVex
                     return;
                 }
 
-                string _eapLogConfigFilePath = null;
+                string eapLogConfigFilePath = null;
                 if (configDirectory == null)
                 {
-                    _eapLogConfigFilePath = EapLog.modulePath;
+                    eapLogConfigFilePath = EapLog.modulePath;
                 }
                 else
                 {
-                    _eapLogConfigFilePath = configDirectory;
+                    eapLogConfigFilePath = configDirectory;
                 }
 
-                _eapLogConfigFilePath = Path.Combine(_eapLogConfigFilePath, eapLogConfigFileName);
+                eapLogConfigFilePath = Path.Combine(eapLogConfigFilePath, eapLogConfigFileName);
 
-                if (!File.Exists(_eapLogConfigFilePath))
+                if (!File.Exists(eapLogConfigFilePath))
                 {
                     try
                     {
-                        EventLog.WriteEntry("EapLog:InitializeLogging", "Corrupted installation.  Can't find path: " + _eapLogConfigFilePath, EventLogEntryType.Error);
+                        EventLog.WriteEntry("EapLog:InitializeLogging", "Corrupted installation.  Can't find path: " + eapLogConfigFilePath, EventLogEntryType.Error);
                     }
                     catch (System.Security.SecurityException)
                     {
                     }
-                    throw new FileNotFoundException("Corrupted installation.  Can't find path: " + _eapLogConfigFilePath);
+                    throw new FileNotFoundException("Corrupted installation.  Can't find path: " + eapLogConfigFilePath);
                 }
 
                 try
                 {
-                    XmlConfigurator.Configure(new FileInfo(_eapLogConfigFilePath));
+                    XmlConfigurator.Configure(new FileInfo(eapLogConfigFilePath));
                 }
                 catch (Exception ex)
                 {
@@ -204,9 +204,9 @@ namespace GalneVex
                         if (appender.Name.StartsWith("Eap") || appender.Name.StartsWith("Mco"))
                         {
                             string name = appender.Name.Replace("Appender", "");
-                            var fap = (log4net.Appender.FileAppender)appender;
-                            fap.File = logPath + name + ".log";
-                            fap.ActivateOptions();
+                            var fileAppender = (log4net.Appender.FileAppender)appender;
+                            fileAppender.File = logPath + name + ".log";
+                            fileAppender.ActivateOptions();
                         }
                     }
                 }

@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace GalneVex
 {
-    public abstract class Manager : Object
+    public abstract class Manager
     {
         protected const string Indent1 = "  ";
         public const int DefaultDeviceDelay = 2;

@@ -2,7 +2,7 @@ using System;
 
 namespace GalneVex
 {
-    public abstract class Setting : Object
+    public abstract class Setting
     {
         protected static readonly log4net.ILog Log = EapLog.GalneVexLog;
 

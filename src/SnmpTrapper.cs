@@ -173,8 +173,8 @@ namespace GalneVex
         {
             if(this.listener.PortBindings.Count == 0)
             {
-                System.Net.IPAddress IpAddr = device.AddressFamily == AddressFamily.InterNetworkV6 ? System.Net.IPAddress.IPv6Any : System.Net.IPAddress.Any;
-                this.listener.PortBindings.Add(new System.Net.IPEndPoint(IpAddr, this.Port));
+                System.Net.IPAddress anyAddress = device.AddressFamily == AddressFamily.InterNetworkV6 ? System.Net.IPAddress.IPv6Any : System.Net.IPAddress.Any;
+                this.listener.PortBindings.Add(new System.Net.IPEndPoint(anyAddress, this.Port));
             }
             this.registrations.Add(device, callback);
         }

@@ -23,12 +23,12 @@ namespace FutureSmartEws.Client
         public const string CONST_Csrf_TokenId = "CSRFToken";
         private static string GetCsrfToken(HtmlNode htmlnode, string tokenidoverride)
         {
-            string TokenId = CONST_Csrf_TokenId;
+            string tokenId = CONST_Csrf_TokenId;
             if (tokenidoverride != null)
             {
-                TokenId = tokenidoverride;
+                tokenId = tokenidoverride;
             }
-            IEnumerable<HtmlNode> nodes = htmlnode.Descendants("input").Where(input => input.Id == TokenId && input.GetAttributeValue("type", "[NOMATCH]") == "hidden");
+            IEnumerable<HtmlNode> nodes = htmlnode.Descendants("input").Where(input => input.Id == tokenId && input.GetAttributeValue("type", "[NOMATCH]") == "hidden");
             string ret = null;
             if (nodes.Count() > 0)
             {
