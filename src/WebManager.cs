@@ -1081,7 +1081,7 @@ namespace GalneVex
             // Do not POST setting if:
             // 1) the getOnly property is set on the config item
             // 2) the setting is already set on the device
-            if (!setting.AlwaysSet && GetSettingValue(device, (WebSetting)setting).Equals(setting.Value))
+            if (!setting.AlwaysSet && string.Equals(GetSettingValue(device, (WebSetting)setting), setting.Value))
             {
                 Log.DebugFormat("Web.SetSettingValue ({0}, {1}, {2}) (already set)", device.HostAddress, setting.Id, setting.Value);
                 return;
